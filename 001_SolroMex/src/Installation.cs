@@ -18,6 +18,7 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Diagnostics;
+using SolroMex;
 
 internal class Installation
 {
@@ -160,8 +161,8 @@ internal class Installation
 	/// </summary>
 	internal static bool Below(string a, string b)
 	{
-		string x = Path.GetFullPath(a).TrimEnd('\\') + "\\";
-		return x.StartsWith(Path.GetFullPath(b).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+		string x = Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+		return x.StartsWith(Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 	}
 	/// <summary>
 	/// The parent must be rooted, not a UNC share, and on a fixed drive; the result is

@@ -152,12 +152,14 @@ public static class Patch {
 					// The TrimEnd keeps a drive-root home such as "C:\" from becoming "C:\\". A
 					// target outside home fails here before GetDirectoryName could run past the
 					// drive root.
-					Require(cursor != null && cursor.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase), "Director în afara instalării.");
+					Require(cursor != null && cursor.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase), "Director în afara instalării.");
 					ordered.Push(cursor);
 				}
 				ordered.Push(root);
 				foreach (string path in ordered) {
 					if (create && !Directory.Exists(path)) Directory.CreateDirectory(path);
+					// Without kernel32 (Mono off Windows) the same directory-only check reads the attributes.
+					if (Environment.OSVersion.Platform != PlatformID.Win32NT) { Require((File.GetAttributes(path) & (FileAttributes)0x410) == FileAttributes.Directory, "Director nesigur sau schimbat: " + path); continue; }
 					// OPEN_REPARSE_POINT opens a link itself instead of following it, so the
 					// attribute check below sees what actually sits at the path.
 					SafeFileHandle handle = CreateFile(path, 0x80 /* READ_ATTRIBUTES */, 3, IntPtr.Zero,
@@ -209,7 +211,7 @@ public static class Patch {
 		/// </summary>
 		void InspectDirectory(string dir) {
 			Plain(dir);
-			Require(old.Any(path => path.StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase)),
+			Require(old.Any(path => path.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)),
 				"Director local protejat în calea actualizării: " + dir);
 			foreach (string path in Directory.EnumerateFileSystemEntries(dir)) {
 				Plain(path);

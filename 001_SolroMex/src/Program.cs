@@ -7,6 +7,7 @@
  * bootstrapper with this process id.
  */
 using System.Linq;
+using SolroMex;
 
 internal class Program
 {

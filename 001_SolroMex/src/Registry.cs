@@ -14,6 +14,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
+using SolroMex;
 
 class Channel {
     public string id, edition, theme, game, config, policy, endpoint, feed, liveUrl;

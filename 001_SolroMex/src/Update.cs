@@ -14,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using SolroMex;
 
 // progress across several downloads that may restart: each download credits its
 // own bytes, a restart from a lower position debits what it had credited, and a

@@ -9,6 +9,7 @@
  * same restore callback.
  */
 using System.Linq;
+using SolroMex;
 
 internal class Bulletin
 {

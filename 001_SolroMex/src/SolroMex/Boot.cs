@@ -22,6 +22,9 @@ using System.Threading;
 
 namespace SolroMex
 {
+/// <summary>Run's result, the bootstrapper's exit code; 2 is the start-failed code Bootstrapper also returns.</summary>
+internal enum ExitCode { Ok = 0, Busy = 1, AllFailed = 2, NeedRecovery = 3 }
+
 /// <summary>
 /// Holds no state between calls: Request and Run each re-read the state file under the lock, so
 /// separate instances on the same root agree.

@@ -15,8 +15,7 @@ sealed class Scratch : IDisposable
 sealed class RecordingHost : IHubHost
 {
     internal readonly List<string> Reports = new List<string>();
-    internal readonly List<string> Starts = new List<string>();
-    public IHubProcess Start(string exe, string args, string workDir) { Starts.Add(exe + " " + args); return null; }
+    public IHubProcess Start(string exe, string args, string workDir) { return null; }
     public void Report(string key, string detail) { Reports.Add(key); }
 }
 

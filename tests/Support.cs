@@ -28,3 +28,24 @@ static class Programs
         return (int)main.Invoke(null, new object[] { args });
     }
 }
+
+/// <summary>
+/// The stub update server (stubs/server.py) serving one folder on a free loopback port; stopped on
+/// Dispose. Its certificate must be trusted by Mono (the README's test command does that).
+/// </summary>
+sealed class StubServer : IDisposable
+{
+    internal static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../stubs"));
+    readonly System.Diagnostics.Process process;
+    internal readonly string Url;
+    internal StubServer(string folder)
+    {
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start(); int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+        process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+            "\"" + Path.Combine(Stubs, "server.py") + "\" \"" + folder + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+        if (process.StandardOutput.ReadLine() != "ready") throw new InvalidOperationException("stub server did not start");
+        Url = "https://127.0.0.1:" + port + "/";
+    }
+    public void Dispose() { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); }
+}

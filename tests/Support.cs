@@ -49,3 +49,51 @@ sealed class StubServer : IDisposable
     }
     public void Dispose() { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); }
 }
+
+/// <summary>
+/// Worker.exe installed in a fresh folder with its brand.xml, run as its own process (the worker
+/// works beside its executable), and a made-up release: the stand-in game published as
+/// bin_metin2_dev.exe and config.exe, with locale_list.txt and the seed metin2.cfg.
+/// </summary>
+sealed class WorkerHome : IDisposable
+{
+    readonly Scratch scratch = new Scratch();
+    internal string Dir { get { return scratch.Dir; } }
+    internal readonly string Client;
+    internal WorkerHome()
+    {
+        string bin = AppDomain.CurrentDomain.BaseDirectory;
+        File.Copy(Path.Combine(bin, "Worker.exe"), Path.Combine(Dir, "Worker.exe"));
+        Brand("");
+        string client = Path.Combine(Dir, "published");
+        Directory.CreateDirectory(client);
+        File.Copy(Path.Combine(bin, "Game.exe"), Path.Combine(client, "bin_metin2_dev.exe"));
+        File.Copy(Path.Combine(bin, "Game.exe"), Path.Combine(client, "config.exe"));
+        File.WriteAllText(Path.Combine(client, "locale_list.txt"), "ro\r\n");
+        File.WriteAllText(Path.Combine(client, "metin2.cfg"), "WIDTH 800\r\n");
+        Publish.Release(File.ReadAllText(Path.Combine(StubServer.Stubs, "keys", "oldschool.private.xml")),
+            client, Path.Combine(Dir, "Release"), 1, "bin_metin2_dev.exe");
+        Client = Path.Combine(Dir, "Client");
+    }
+    /// <summary>Sets the update endpoint in the worker's brand.xml; "" reads the Release folder.</summary>
+    internal void Brand(string endpoint) { File.WriteAllText(Path.Combine(Dir, "brand.xml"), "<brand endpoint=\"" + endpoint + "\" />"); }
+    /// <summary>Runs one command line; returns the exit code and puts standard output in output.</summary>
+    internal int Run(out string output, params string[] args)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("mono", "Worker.exe " + string.Join(" ", args))
+            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Dir };
+        using (var process = System.Diagnostics.Process.Start(start))
+        {
+            output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+    }
+    /// <summary>What the stand-in game and config tool recorded as started.</summary>
+    internal string Started()
+    {
+        string file = Path.Combine(Client, "started.txt");
+        return File.Exists(file) ? File.ReadAllText(file) : "";
+    }
+    public void Dispose() { scratch.Dispose(); }
+}

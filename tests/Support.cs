@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using SolroMex;
 
 /// <summary>A fresh folder under the system temp path, removed on Dispose.</summary>
 sealed class Scratch : IDisposable
@@ -95,5 +96,43 @@ sealed class WorkerHome : IDisposable
         string file = Path.Combine(Client, "started.txt");
         return File.Exists(file) ? File.ReadAllText(file) : "";
     }
+    public void Dispose() { scratch.Dispose(); }
+}
+
+/// <summary>
+/// SolroMex.exe in a fresh install root with the stand-in hub committed as version 1, run as its
+/// own process with its dialogs off (JALLEREN_NO_UI=1).
+/// </summary>
+sealed class BootHome : IDisposable
+{
+    static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+    readonly Scratch scratch = new Scratch();
+    internal string Dir { get { return scratch.Dir; } }
+    internal BootHome()
+    {
+        File.Copy(Path.Combine(Bin, "SolroMex.exe"), Path.Combine(Dir, "SolroMex.exe"));
+        Boot.Seed(Dir, 1, Path.Combine(Bin, "HubStandIn.exe"));
+    }
+    /// <summary>Stages a program from the test folder as the given version, as the hub's Restart does.</summary>
+    internal void Stage(int version, string exe)
+    {
+        var boot = new Boot(Dir);
+        Directory.CreateDirectory(Path.GetDirectoryName(boot.Stage));
+        File.Copy(Path.Combine(Bin, exe), boot.Stage, true);
+        boot.Request(version, Boot.HashFile(boot.Stage), new FileInfo(boot.Stage).Length);
+    }
+    internal int Run(params string[] args)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("mono", "SolroMex.exe " + string.Join(" ", args))
+            { UseShellExecute = false, WorkingDirectory = Dir };
+        start.EnvironmentVariables["JALLEREN_NO_UI"] = "1";
+        using (var process = System.Diagnostics.Process.Start(start))
+        {
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+    }
+    internal BootState State { get { return new Boot(Dir).Load(); } }
+    internal string Log { get { return File.ReadAllText(Path.Combine(Dir, "Launcher", "Logs", "bootstrap.log")); } }
     public void Dispose() { scratch.Dispose(); }
 }

@@ -72,8 +72,9 @@ internal static class Bootstrapper
                 catch (ArgumentException) { }
             }
             // -1 lets any process take the foreground, so the hub started next can bring its
-            // window to the front.
-            AllowSetForegroundWindow(-1);
+            // window to the front. Without user32 (Mono outside Windows) there is nothing to hand over.
+            try { AllowSetForegroundWindow(-1); }
+            catch (TypeLoadException) { }
             return boot.Run(rest.ToArray());
         }
         catch (BootException e)

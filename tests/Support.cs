@@ -28,6 +28,23 @@ static class Programs
         var main = program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
         return (int)main.Invoke(null, new object[] { args });
     }
+
+    /// <summary>
+    /// Runs "mono exe args" as its own process in dir, with the bootstrapper's dialogs off
+    /// (JALLEREN_NO_UI=1); returns the exit code and puts standard output in output.
+    /// </summary>
+    internal static int Mono(string dir, string exe, string[] args, out string output)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("mono", exe + " " + string.Join(" ", args))
+            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir };
+        start.EnvironmentVariables["JALLEREN_NO_UI"] = "1";
+        using (var process = System.Diagnostics.Process.Start(start))
+        {
+            output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+    }
 }
 
 /// <summary>
@@ -79,17 +96,7 @@ sealed class WorkerHome : IDisposable
     /// <summary>Sets the update endpoint in the worker's brand.xml; "" reads the Release folder.</summary>
     internal void Brand(string endpoint) { File.WriteAllText(Path.Combine(Dir, "brand.xml"), "<brand endpoint=\"" + endpoint + "\" />"); }
     /// <summary>Runs one command line; returns the exit code and puts standard output in output.</summary>
-    internal int Run(out string output, params string[] args)
-    {
-        var start = new System.Diagnostics.ProcessStartInfo("mono", "Worker.exe " + string.Join(" ", args))
-            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Dir };
-        using (var process = System.Diagnostics.Process.Start(start))
-        {
-            output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return process.ExitCode;
-        }
-    }
+    internal int Run(out string output, params string[] args) { return Programs.Mono(Dir, "Worker.exe", args, out output); }
     /// <summary>What the stand-in game and config tool recorded as started.</summary>
     internal string Started()
     {
@@ -121,17 +128,7 @@ sealed class BootHome : IDisposable
         File.Copy(Path.Combine(Bin, exe), boot.Stage, true);
         boot.Request(version, Boot.HashFile(boot.Stage), new FileInfo(boot.Stage).Length);
     }
-    internal int Run(params string[] args)
-    {
-        var start = new System.Diagnostics.ProcessStartInfo("mono", "SolroMex.exe " + string.Join(" ", args))
-            { UseShellExecute = false, WorkingDirectory = Dir };
-        start.EnvironmentVariables["JALLEREN_NO_UI"] = "1";
-        using (var process = System.Diagnostics.Process.Start(start))
-        {
-            process.WaitForExit();
-            return process.ExitCode;
-        }
-    }
+    internal int Run(params string[] args) { string output; return Programs.Mono(Dir, "SolroMex.exe", args, out output); }
     internal BootState State { get { return new Boot(Dir).Load(); } }
     internal string Log { get { return File.ReadAllText(Path.Combine(Dir, "Launcher", "Logs", "bootstrap.log")); } }
     public void Dispose() { scratch.Dispose(); }

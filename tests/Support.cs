@@ -1,6 +1,8 @@
+extern alias hub;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using SolroMex;
 
@@ -132,4 +134,46 @@ sealed class BootHome : IDisposable
     internal BootState State { get { return new Boot(Dir).Load(); } }
     internal string Log { get { return File.ReadAllText(Path.Combine(Dir, "Launcher", "Logs", "bootstrap.log")); } }
     public void Dispose() { scratch.Dispose(); }
+}
+
+/// <summary>
+/// A fresh install root for the hub's library code (hub::Registry.Root), with the oldschool release
+/// of the stand-in game published under the stub server's oldschool/ folder, and the channels of
+/// servers.json pointed at that server.
+/// </summary>
+sealed class HubHome : System.IDisposable
+{
+    static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+    readonly Scratch scratch = new Scratch();
+    readonly StubServer server;
+    internal string Dir { get { return scratch.Dir; } }
+    internal readonly hub::Registry Registry;
+    internal readonly hub::Installation[] Games;
+    internal HubHome()
+    {
+        hub::Registry.Root = Dir;
+        string client = Path.Combine(Dir, "published");
+        Directory.CreateDirectory(client);
+        File.Copy(Path.Combine(Bin, "Game.exe"), Path.Combine(client, "bin_metin2_dev.exe"));
+        File.Copy(Path.Combine(Bin, "Game.exe"), Path.Combine(client, "config.exe"));
+        File.WriteAllText(Path.Combine(client, "locale_list.txt"), "ro\r\n");
+        File.WriteAllText(Path.Combine(client, "metin2.cfg"), "WIDTH 800\r\n");
+        Release("oldschool", 1, "bin_metin2_dev.exe", client);
+        server = new StubServer(Path.Combine(Dir, "server"));
+        Registry = hub::Registry.Load();
+        foreach (var c in Registry.channels)
+        {
+            if (!string.IsNullOrEmpty(c.endpoint)) c.endpoint = server.Url + c.id + "/";
+            c.feed = c.liveUrl = null;
+        }
+        Games = Registry.channels.Where(c => c.id != "hub").Select(c => new hub::Installation(c, Registry.version)).ToArray();
+    }
+    /// <summary>Publishes a folder of files as the channel's release on the stub server.</summary>
+    internal void Release(string channel, long version, string game, string client)
+    {
+        Publish.Release(File.ReadAllText(Path.Combine(StubServer.Stubs, "keys", channel + ".private.xml")),
+            client, Path.Combine(Dir, "server", channel), version, game);
+    }
+    internal hub::Installation Game(string id) { return Games.Single(g => g.C.id == id); }
+    public void Dispose() { server.Dispose(); scratch.Dispose(); }
 }

@@ -1,0 +1,149 @@
+extern alias hub;
+using System.IO;
+using System.Linq;
+using SolroMex;
+using Xunit;
+
+/// <summary>
+/// The hub window's jobs, through the same library calls its handlers make, on a fresh install
+/// root (Registry.Root) fed by the stub update server.
+/// </summary>
+public class HubTests
+{
+    [Fact]
+    public void InstallDialogThenPlayStartsTheGame()
+    {
+        using (var home = new HubHome())
+        {
+            hub::Installation g = home.Game("oldschool");
+            g.Run("probe").Wait();
+            Assert.Equal(hub::Phase.Empty, g.State);
+            Assert.Equal(1, g.Available);
+            // InstallDialog: the default parent, then Instalează.
+            g.ChooseNew(Path.GetDirectoryName(g.Home), home.Games);
+            g.Run("sync").Wait();
+            Assert.True(g.State == hub::Phase.Ready, g.Detail);
+            g.Run("play").Wait();
+            Assert.True(g.Launched || g.State == hub::Phase.Ready, g.Detail);
+            Assert.Equal("bin_metin2_dev.exe\n", File.ReadAllText(Path.Combine(g.Root, "started.txt")));
+        }
+    }
+
+    [Fact]
+    public void HubUpdateThenRestartIsCommittedByTheBootstrapper()
+    {
+        using (var home = new HubHome())
+        {
+            string bin = System.AppDomain.CurrentDomain.BaseDirectory;
+            File.Copy(Path.Combine(bin, "SolroMex.exe"), Path.Combine(home.Dir, "SolroMex.exe"));
+            Boot.Seed(home.Dir, 1, Path.Combine(bin, "HubStandIn.exe"));
+            string next = Path.Combine(home.Dir, "published-hub");
+            Directory.CreateDirectory(next);
+            File.Copy(Path.Combine(bin, "HubStandIn.exe"), Path.Combine(next, "SolroMex.exe"));
+            home.Release("hub", 2, "SolroMex.exe", next);
+            // UpdateHub: sync the hub channel, then Repornește.
+            var updater = new hub::Installation(home.Registry.channels.Single(c => c.id == "hub"), home.Registry.version);
+            updater.Run("sync").Wait();
+            Assert.True(updater.State == hub::Phase.Ready && updater.Installed == 2, updater.Detail);
+            hub::Program.Restart(updater);
+            Assert.Equal(2, new Boot(home.Dir).Load().Candidate);
+            // SolroMex.exe waits up to 30 s for this process to end, then starts and confirms v2.
+            for (int i = 0; i < 900 && new Boot(home.Dir).Load().Active != 2; i++) System.Threading.Thread.Sleep(100);
+            Assert.Equal("IDLE 2 1", new Boot(home.Dir).Load() is var s ? s.Phase + " " + s.Active + " " + s.Previous : "");
+        }
+    }
+
+    /// <summary>Installs the oldschool game at its default place, as InstallDialog's Instalează does.</summary>
+    static hub::Installation Installed(HubHome home)
+    {
+        hub::Installation g = home.Game("oldschool");
+        g.Run("probe").Wait();
+        g.ChooseNew(Path.GetDirectoryName(g.Home), home.Games);
+        g.Run("sync").Wait();
+        Assert.True(g.State == hub::Phase.Ready, g.Detail);
+        return g;
+    }
+
+    [Fact]
+    public void VerifyFindsADamagedFileAndRepairRestoresIt()
+    {
+        using (var home = new HubHome())
+        {
+            hub::Installation g = Installed(home);
+            string exe = Path.Combine(g.Root, "bin_metin2_dev.exe");
+            File.WriteAllText(exe, "damaged");
+            g.Run("verify").Wait();
+            Assert.Equal(hub::Phase.Repair, g.State);
+            Assert.Equal("Lipsește sau este deteriorat · bin_metin2_dev.exe", g.Detail);
+            g.Run("sync").Wait();
+            Assert.Equal(hub::Phase.Ready, g.State);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(home.Dir, "published", "bin_metin2_dev.exe")), File.ReadAllBytes(exe));
+        }
+    }
+
+    [Fact]
+    public void ConfigStartsTheConfigToolAndUninstallKeepsSettings()
+    {
+        using (var home = new HubHome())
+        {
+            hub::Installation g = Installed(home);
+            Assert.True(g.HasConfig);
+            g.Run("config").Wait();
+            Assert.Equal("config.exe\n", File.ReadAllText(Path.Combine(g.Root, "started.txt")));
+            g.Run("remove").Wait();
+            Assert.Equal(hub::Phase.Empty, g.State);
+            Assert.False(File.Exists(Path.Combine(g.Root, "bin_metin2_dev.exe")));
+            Assert.True(File.Exists(Path.Combine(g.Root, "metin2.cfg")));
+            g.Run("probe").Wait();
+            Assert.Equal(0, g.Installed);
+            g.Run("play").Wait();
+            Assert.Equal(hub::Phase.Error, g.State);
+        }
+    }
+
+    [Fact]
+    public void GameLanguageIsWrittenIntoTheClientAndAppliedAtPlay()
+    {
+        using (var home = new HubHome())
+        {
+            hub::Installation g = Installed(home);
+            string locale = Path.Combine(g.Root, "data", "locale.cfg");
+            // SetGameLanguage on an idle, ready game.
+            g.ChooseLanguage("de");
+            hub::Patch.SelectLanguage(g.Home, "de");
+            Assert.Equal("10002 1252 de\r\n", File.ReadAllText(locale));
+            Assert.Equal("de", File.ReadAllText(Path.Combine(home.Dir, "Launcher", "oldschool.lang")));
+            // A language the channel does not offer is ignored; play writes the saved choice back.
+            g.ChooseLanguage("xx");
+            File.WriteAllText(locale, "12345 1250 ro\r\n");
+            File.SetLastWriteTimeUtc(locale, System.DateTime.UtcNow.AddHours(-1));
+            g.Run("play").Wait();
+            Assert.Equal("12345 1252 de\r\n", File.ReadAllText(locale));
+        }
+    }
+
+    [Fact]
+    public void MovedInstallIsFoundAgainAndLocatedAfterItsSettingIsLost()
+    {
+        using (var home = new HubHome())
+        {
+            hub::Installation g = Installed(home);
+            string other = Directory.CreateDirectory(Path.Combine(home.Dir, "other")).FullName;
+            // Mută instalarea…
+            g.Relocate(other, home.Games);
+            Assert.Equal(Path.Combine(other, "oldschool"), g.Home);
+            Assert.True(File.Exists(Path.Combine(other, "oldschool", "Client", "bin_metin2_dev.exe")));
+            var reopened = new hub::Installation(g.C, home.Registry.version);
+            Assert.Equal(g.Home, reopened.Home);
+            // Găsește jocul…: the setting is gone, the Client folder is picked.
+            File.Delete(Path.Combine(home.Dir, "Launcher", "oldschool.path"));
+            hub::Installation lost = new hub::Installation(g.C, home.Registry.version);
+            Assert.NotEqual(g.Home, lost.Home);
+            lost.Run("probe").Wait();
+            lost.Attach(lost.FindHome(Path.Combine(g.Home, "Client"), new[] { lost }), new[] { lost });
+            lost.Run("probe").Wait();
+            Assert.Equal(hub::Phase.Ready, lost.State);
+            Assert.Throws<InvalidDataException>(() => lost.Relocate(Path.Combine(g.Home, "Client"), new[] { lost }));
+        }
+    }
+}

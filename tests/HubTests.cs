@@ -1,4 +1,5 @@
 extern alias hub;
+extern alias boot;
 using System.IO;
 using System.Linq;
 using SolroMex;
@@ -144,6 +145,80 @@ public class HubTests
             lost.Run("probe").Wait();
             Assert.Equal(hub::Phase.Ready, lost.State);
             Assert.Throws<InvalidDataException>(() => lost.Relocate(Path.Combine(g.Home, "Client"), new[] { lost }));
+        }
+    }
+
+    [Fact]
+    public void SecondStartAndTheBootstrapperBothBringTheFirstHubForward()
+    {
+        using (var root = new Scratch())
+        using (var first = new hub::SingleInstance(root.Dir))
+        using (var second = new hub::SingleInstance(root.Dir))
+        using (var shown = new System.Threading.SemaphoreSlim(0))
+        {
+            Assert.True(first.First);
+            Assert.False(second.First);
+            first.Listen(() => shown.Release());
+            Assert.True(second.Signal());
+            Assert.True(shown.Wait(5000));
+            // SolroMex.exe started while the hub holds session.lock only logs that the hub runs.
+            Boot.Seed(root.Dir, 1, Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "HubStandIn.exe"));
+            using (File.Open(Path.Combine(root.Dir, "Launcher", "session.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+                Assert.Equal(0, new Boot(root.Dir) { Log = new boot::BootLog(root.Dir).Write }.Run(new string[0]));
+            Assert.True(shown.Wait(10000));
+        }
+    }
+
+    [Fact]
+    public void LiveBoardSetsStatusPlayersAndTextsWithinItsRules()
+    {
+        using (var home = new HubHome())
+        {
+            hub::Channel c = home.Game("oldschool").C;
+            long now = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            string json = "{\"id\":\"oldschool\",\"status\":\"online\",\"players\":42,\"sampledAt\":" + now
+                + ",\"patchText\":\"Week 3 | Fixes\\nBetter drops\",\"locales\":{\"en\":{\"tagline\":\"Classic\"},"
+                + "\"de\":{\"news\":[{\"title\":\"Fest\",\"body\":\"Heute\"}]}}}";
+            c.liveUrl = home.Url + "oldschool/live.json";
+            c.board = hub::Board.Read("oldschool", System.Text.Encoding.UTF8.GetBytes(json));
+            Assert.Equal("online", c.CurrentStatus);
+            Assert.Equal(42, c.board.players);
+            hub::Bulletin de = ((hub::Board)c.board).TextFor("de");
+            Assert.Equal("Classic", de.tagline);
+            Assert.Equal("Fest Noutăți village", de.news[0].title + " " + de.news[0].type + " " + de.news[0].art);
+            Assert.Equal("Week 3 Fixes Better drops", de.patches[0].date + " " + de.patches[0].title + " " + de.patches[0].body);
+            c.content.status = "maintenance";
+            Assert.Equal("maintenance", c.CurrentStatus);
+            c.content.status = "online";
+            c.board.sampledAt = now - 95;
+            Assert.Equal("unknown", c.CurrentStatus);
+            foreach (string bad in new[] { json.Replace("\"id\":\"oldschool\"", "\"id\":\"newschool\""),
+                json.Replace("\"online\"", "\"offline\""), json.Replace("\"de\":", "\"xx\":"), json.Replace("Week 3 | Fixes\\n", "") })
+                Assert.Throws<InvalidDataException>(() => hub::Board.Read("oldschool", System.Text.Encoding.UTF8.GetBytes(bad)));
+        }
+    }
+
+    [Fact]
+    public void ProbeTakesANewerSignedFeedAndRefusesAnOlderOne()
+    {
+        using (var home = new HubHome())
+        {
+            hub::Installation g = home.Game("oldschool");
+            g.C.feed = home.Url + "oldschool/feed.bin";
+            home.Feed(2, "online", "[{\"art\":\"court\",\"title\":\"Deschidere\",\"type\":\"Noutăți\",\"body\":\"Azi.\"}]");
+            g.Run("probe").Wait();
+            Assert.Equal("Deschidere", g.C.content.news[0].title);
+            Assert.Equal("", g.FeedError);
+            Assert.True(File.Exists(Path.Combine(home.Dir, "Launcher", "oldschool.feed")));
+            home.Feed(1, "online", "[]");
+            g.Run("probe").Wait();
+            Assert.Equal("Conținut online indisponibil", g.FeedError);
+            Assert.Equal(2, g.C.content.revision);
+            // A newer feed can hold distribution back; the cached one is taken again by a new hub.
+            home.Feed(3, "coming_soon", "[]");
+            g.Run("probe").Wait();
+            Assert.Equal(hub::Phase.Empty, g.State);
+            Assert.Equal("În curând", g.Detail);
         }
     }
 }

@@ -147,6 +147,7 @@ sealed class HubHome : System.IDisposable
     readonly Scratch scratch = new Scratch();
     readonly StubServer server;
     internal string Dir { get { return scratch.Dir; } }
+    internal string Url { get { return server.Url; } }
     internal readonly hub::Registry Registry;
     internal readonly hub::Installation[] Games;
     internal HubHome()
@@ -173,6 +174,15 @@ sealed class HubHome : System.IDisposable
     {
         Publish.Release(File.ReadAllText(Path.Combine(StubServer.Stubs, "keys", channel + ".private.xml")),
             client, Path.Combine(Dir, "server", channel), version, game);
+    }
+    /// <summary>Signs oldschool content (the channel's feed) as the stub server's oldschool/feed.bin.</summary>
+    internal void Feed(long revision, string status, string news)
+    {
+        byte[] body = System.Text.Encoding.UTF8.GetBytes("{\"revision\":" + revision + ",\"status\":\"" + status
+            + "\",\"enabled\":true,\"tagline\":\"Old School\",\"slides\":[\"village\"],\"news\":" + news + ",\"links\":{}}");
+        byte[] signed = Publish.Sign(File.ReadAllText(Path.Combine(StubServer.Stubs, "keys", "oldschool.private.xml")), hub::Channel.Signed(body));
+        File.WriteAllBytes(Path.Combine(Dir, "server", "oldschool", "feed.bin"),
+            signed.Take(System.Array.IndexOf(signed, (byte)10) + 1).Concat(body).ToArray());
     }
     internal hub::Installation Game(string id) { return Games.Single(g => g.C.id == id); }
     public void Dispose() { server.Dispose(); scratch.Dispose(); }

@@ -440,13 +440,15 @@ internal sealed class SingleInstance : System.IDisposable
 
     /// <summary>
     /// AllowSetForegroundWindow(-1) lets any process take the foreground, so the first instance may
-    /// raise its window once the event is set. Returns false when there is no event to set.
+    /// raise its window once the event is set; without user32 (Mono outside Windows) there is
+    /// nothing to hand over. Returns false when there is no event to set.
     /// </summary>
     internal bool Signal()
     {
         if (show == null)
             return false;
-        AllowSetForegroundWindow(-1);
+        try { AllowSetForegroundWindow(-1); }
+        catch (System.TypeLoadException) { }
         return show.Set();
     }
 

@@ -9,6 +9,7 @@ using Xunit;
 /// The hub window's jobs, through the same library calls its handlers make, on a fresh install
 /// root (Registry.Root) fed by the stub update server.
 /// </summary>
+[Collection("Locale")]
 public class HubTests
 {
     [Fact]
@@ -219,6 +220,88 @@ public class HubTests
             g.Run("probe").Wait();
             Assert.Equal(hub::Phase.Empty, g.State);
             Assert.Equal("În curând", g.Detail);
+        }
+    }
+
+    [Fact]
+    public void PauseHoldsTheDownloadAndCancelKeepsItForResume()
+    {
+        using (var home = new HubHome())
+        {
+            string client = Path.Combine(home.Dir, "published");
+            var pack = new byte[1 << 20];
+            new System.Random(7).NextBytes(pack);
+            File.WriteAllBytes(Path.Combine(client, "locale_list.txt"), pack);
+            home.Release("oldschool", 1, "bin_metin2_dev.exe", client);
+            hub::Installation g = home.Game("oldschool");
+            g.Run("probe").Wait();
+            hub::Installation.Limit = 256;
+            try
+            {
+                var sync = g.Run("sync");
+                for (int i = 0; i < 100 && g.State != hub::Phase.Transfer; i++) System.Threading.Thread.Sleep(50);
+                // Primary while busy: Pauză, then (from the downloads page) Anulează.
+                g.Toggle();
+                Assert.Equal(hub::Phase.Paused, g.State);
+                System.Threading.Thread.Sleep(300);
+                long done = g.Done;
+                System.Threading.Thread.Sleep(1000);
+                Assert.Equal(done, g.Done);
+                g.Cancel();
+                sync.Wait();
+                Assert.Equal("Operațiune anulată. Fișierele validate au fost păstrate.", g.Detail);
+                Assert.True(g.Partial && g.State == hub::Phase.Empty);
+            }
+            finally { hub::Installation.Limit = 0; }
+            g.Run("probe").Wait();
+            Assert.Equal("Descărcare întreruptă. Continuă de unde a rămas.", g.Detail);
+            g.Run("sync").Wait();
+            Assert.Equal(hub::Phase.Ready, g.State);
+            Assert.Equal(pack, File.ReadAllBytes(Path.Combine(g.Root, "locale_list.txt")));
+        }
+    }
+
+    [Fact]
+    public void RestartRefusesWithoutTheBootstrapperOrANewerVersion()
+    {
+        using (var home = new HubHome())
+        {
+            string bin = System.AppDomain.CurrentDomain.BaseDirectory;
+            string next = Path.Combine(home.Dir, "published-hub");
+            Directory.CreateDirectory(next);
+            File.Copy(Path.Combine(bin, "HubStandIn.exe"), Path.Combine(next, "SolroMex.exe"));
+            home.Release("hub", 2, "SolroMex.exe", next);
+            var updater = new hub::Installation(home.Registry.channels.Single(c => c.id == "hub"), home.Registry.version);
+            updater.Run("sync").Wait();
+            Assert.Equal("Lipsește SolroMex.exe (bootstrapper). Descarcă din nou arhiva Hub.",
+                Assert.Throws<InvalidDataException>(() => hub::Program.Restart(updater)).Message);
+            File.Copy(Path.Combine(bin, "SolroMex.exe"), Path.Combine(home.Dir, "SolroMex.exe"));
+            Boot.Seed(home.Dir, 2, Path.Combine(bin, "HubStandIn.exe"));
+            Assert.Equal("Versiunea nu este mai nouă decât cea instalată.",
+                Assert.Throws<InvalidDataException>(() => hub::Program.Restart(updater)).Message);
+            Assert.Equal("IDLE", new Boot(home.Dir).Load().Phase);
+        }
+    }
+
+    [Fact]
+    public void HubLanguageIsSavedForTheHubTheBootstrapperAndNewGames()
+    {
+        using (var home = new HubHome())
+        {
+            // ChooseLanguage("de"), without the redraw.
+            hub::Patch.LanguagePage("de");
+            hub::Patch.Store(hub::Registry.Data("language"), System.Text.Encoding.UTF8.GetBytes("de"));
+            hub::Locale.Load();
+            try
+            {
+                Assert.True(hub::Locale.Explicit);
+                Assert.Equal("Reparieren", hub::Locale.T("Repară"));
+                Assert.Equal("Ein anderer Hub-Vorgang läuft. Versuche es in ein paar Sekunden erneut.", boot::Messages.For(home.Dir, "busy"));
+                // newschool offers ro and en only, so a new game there falls back to en.
+                Assert.Equal("en", new hub::Installation(home.Game("newschool").C, home.Registry.version).Language);
+                Assert.Throws<InvalidDataException>(() => hub::Patch.LanguagePage("xx"));
+            }
+            finally { hub::Locale.Use("ro"); }
         }
     }
 }

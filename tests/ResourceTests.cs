@@ -6,6 +6,7 @@ using System.Threading;
 using Xunit;
 
 /// <summary>The embedded resources each program reads by name, and the stand-in update server.</summary>
+[Collection("Locale")]
 public class ResourceTests
 {
     static string Key(string id) { return File.ReadAllText(Path.Combine(StubServer.Stubs, "keys", id + ".private.xml")); }

@@ -31,6 +31,19 @@ public class HubTests
         }
     }
 
+    /// <summary>The stand-in hub published as hub v2 and synced by the updater, as UpdateHub does.</summary>
+    static hub::Installation HubV2(HubHome home)
+    {
+        string next = Path.Combine(home.Dir, "published-hub");
+        Directory.CreateDirectory(next);
+        File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "HubStandIn.exe"), Path.Combine(next, "SolroMex.exe"));
+        home.Release("hub", 2, "SolroMex.exe", next);
+        var updater = new hub::Installation(home.Registry.channels.Single(c => c.id == "hub"), home.Registry.version);
+        updater.Run("sync").Wait();
+        Assert.True(updater.State == hub::Phase.Ready && updater.Installed == 2, updater.Detail);
+        return updater;
+    }
+
     [Fact]
     public void HubUpdateThenRestartIsCommittedByTheBootstrapper()
     {
@@ -39,14 +52,8 @@ public class HubTests
             string bin = System.AppDomain.CurrentDomain.BaseDirectory;
             File.Copy(Path.Combine(bin, "SolroMex.exe"), Path.Combine(home.Dir, "SolroMex.exe"));
             Boot.Seed(home.Dir, 1, Path.Combine(bin, "HubStandIn.exe"));
-            string next = Path.Combine(home.Dir, "published-hub");
-            Directory.CreateDirectory(next);
-            File.Copy(Path.Combine(bin, "HubStandIn.exe"), Path.Combine(next, "SolroMex.exe"));
-            home.Release("hub", 2, "SolroMex.exe", next);
-            // UpdateHub: sync the hub channel, then Repornește.
-            var updater = new hub::Installation(home.Registry.channels.Single(c => c.id == "hub"), home.Registry.version);
-            updater.Run("sync").Wait();
-            Assert.True(updater.State == hub::Phase.Ready && updater.Installed == 2, updater.Detail);
+            // UpdateHub, then Repornește.
+            hub::Installation updater = HubV2(home);
             hub::Program.Restart(updater);
             Assert.Equal(2, new Boot(home.Dir).Load().Candidate);
             // SolroMex.exe waits up to 30 s for this process to end, then starts and confirms v2.
@@ -267,12 +274,7 @@ public class HubTests
         using (var home = new HubHome())
         {
             string bin = System.AppDomain.CurrentDomain.BaseDirectory;
-            string next = Path.Combine(home.Dir, "published-hub");
-            Directory.CreateDirectory(next);
-            File.Copy(Path.Combine(bin, "HubStandIn.exe"), Path.Combine(next, "SolroMex.exe"));
-            home.Release("hub", 2, "SolroMex.exe", next);
-            var updater = new hub::Installation(home.Registry.channels.Single(c => c.id == "hub"), home.Registry.version);
-            updater.Run("sync").Wait();
+            hub::Installation updater = HubV2(home);
             Assert.Equal("Lipsește SolroMex.exe (bootstrapper). Descarcă din nou arhiva Hub.",
                 Assert.Throws<InvalidDataException>(() => hub::Program.Restart(updater)).Message);
             File.Copy(Path.Combine(bin, "SolroMex.exe"), Path.Combine(home.Dir, "SolroMex.exe"));

@@ -85,15 +85,24 @@ sealed class WorkerHome : IDisposable
         string bin = AppDomain.CurrentDomain.BaseDirectory;
         File.Copy(Path.Combine(bin, "Worker.exe"), Path.Combine(Dir, "Worker.exe"));
         Brand("");
-        string client = Path.Combine(Dir, "published");
+        string client = Published(Dir);
+        Publish.Release(File.ReadAllText(Path.Combine(StubServer.Stubs, "keys", "oldschool.private.xml")),
+            client, Path.Combine(Dir, "Release"), 1, "bin_metin2_dev.exe");
+        Client = Path.Combine(Dir, "Client");
+    }
+    /// <summary>
+    /// The client files of the made-up release in dir/published: the stand-in game as
+    /// bin_metin2_dev.exe and config.exe, locale_list.txt and the seed metin2.cfg.
+    /// </summary>
+    internal static string Published(string dir)
+    {
+        string bin = AppDomain.CurrentDomain.BaseDirectory, client = Path.Combine(dir, "published");
         Directory.CreateDirectory(client);
         File.Copy(Path.Combine(bin, "Game.exe"), Path.Combine(client, "bin_metin2_dev.exe"));
         File.Copy(Path.Combine(bin, "Game.exe"), Path.Combine(client, "config.exe"));
         File.WriteAllText(Path.Combine(client, "locale_list.txt"), "ro\r\n");
         File.WriteAllText(Path.Combine(client, "metin2.cfg"), "WIDTH 800\r\n");
-        Publish.Release(File.ReadAllText(Path.Combine(StubServer.Stubs, "keys", "oldschool.private.xml")),
-            client, Path.Combine(Dir, "Release"), 1, "bin_metin2_dev.exe");
-        Client = Path.Combine(Dir, "Client");
+        return client;
     }
     /// <summary>Sets the update endpoint in the worker's brand.xml; "" reads the Release folder.</summary>
     internal void Brand(string endpoint) { File.WriteAllText(Path.Combine(Dir, "brand.xml"), "<brand endpoint=\"" + endpoint + "\" />"); }
@@ -143,7 +152,6 @@ sealed class BootHome : IDisposable
 /// </summary>
 sealed class HubHome : System.IDisposable
 {
-    static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
     readonly Scratch scratch = new Scratch();
     readonly StubServer server;
     internal string Dir { get { return scratch.Dir; } }
@@ -153,13 +161,7 @@ sealed class HubHome : System.IDisposable
     internal HubHome()
     {
         hub::Registry.Root = Dir;
-        string client = Path.Combine(Dir, "published");
-        Directory.CreateDirectory(client);
-        File.Copy(Path.Combine(Bin, "Game.exe"), Path.Combine(client, "bin_metin2_dev.exe"));
-        File.Copy(Path.Combine(Bin, "Game.exe"), Path.Combine(client, "config.exe"));
-        File.WriteAllText(Path.Combine(client, "locale_list.txt"), "ro\r\n");
-        File.WriteAllText(Path.Combine(client, "metin2.cfg"), "WIDTH 800\r\n");
-        Release("oldschool", 1, "bin_metin2_dev.exe", client);
+        Release("oldschool", 1, "bin_metin2_dev.exe", WorkerHome.Published(Dir));
         server = new StubServer(Path.Combine(Dir, "server"));
         Registry = hub::Registry.Load();
         foreach (var c in Registry.channels)

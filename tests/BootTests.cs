@@ -16,6 +16,9 @@ public class BootTests
             var state = home.State;
             Assert.Equal(new[] { "IDLE", "2", "1", "2" }, new[] { state.Phase, state.Active + "", state.Previous + "", state.Floor + "" });
             Assert.Contains("committed v2 (previous v1)", home.Log);
+            // Seeding over that state, as a hub unpacked again, makes the seeded version active.
+            Boot.Seed(home.Dir, 3, Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "HubStandIn.exe"));
+            Assert.Equal(3, home.State.Active);
         }
     }
 

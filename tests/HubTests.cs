@@ -54,6 +54,9 @@ public class HubTests
             Boot.Seed(home.Dir, 1, Path.Combine(bin, "HubStandIn.exe"));
             // UpdateHub, then Repornește.
             hub::Installation updater = HubV2(home);
+            // A poll of the hub channel, which has no content feed, finds v2 current.
+            updater.Run("poll").Wait();
+            Assert.True(updater.State == hub::Phase.Ready, updater.Detail);
             hub::Program.Restart(updater);
             Assert.Equal(2, new Boot(home.Dir).Load().Candidate);
             // SolroMex.exe waits up to 30 s for this process to end, then starts and confirms v2.

@@ -635,7 +635,7 @@ internal class Installation
 		// follows.
 		if(op == "poll")
 		{
-			if(!DistributionEnabled) { Detail = C.content.Status; State = Phase.Empty; return; }
+			if(C.content!=null && !DistributionEnabled) { Detail = C.content.Status; State = Phase.Empty; return; }
 			var mf = C.Manifest(token);
 			Release pr = C.Check(mf);
 			Available = pr.version;Size = pr.files.Sum(f=>f.size);RequiredSpace = Estimate(pr);

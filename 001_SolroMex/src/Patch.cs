@@ -965,15 +965,16 @@ public static class Patch {
 		throw new InvalidDataException("Limbă necunoscută.");
 	}
 	/// <summary>
-	/// Creates .patch if needed, holds session.lock exclusively, and refuses to write while either
-	/// listed executable runs from Client.
+	/// Creates .patch if needed, holds session.lock and the update's install.lock exclusively, and
+	/// refuses to write while either listed executable runs from Client.
 	/// </summary>
 	internal static void SelectLanguage(string home, string code) {
 		string page = LanguagePage(code);
 		string state = Target(home, ".patch");
 		using (DirectoryLease stateLease = new DirectoryLease(home, state, true))
 		using (FileStream install = File.Open(Target(state, "session.lock"),
-				FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
+				FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+		using (FileStream update = File.Open(Target(state, "install.lock"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.None)) {
 			CheckRunning(Path.Combine(home, "Client"), new[] { "bin_metin2_dev.exe", "config.exe" });
 			WriteLanguage(home, code, page, false);
 		}

@@ -232,6 +232,7 @@ internal static class Messages
             }
         }
         catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
         System.Globalization.CultureInfo c = System.Globalization.CultureInfo.CurrentUICulture;
         string two = c.TwoLetterISOLanguageName.ToLowerInvariant();
         // Maps system codes to table codes: cs to cz, da to dk, el to gr, ar to ae, pt-BR to pt;

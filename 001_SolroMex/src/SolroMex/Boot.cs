@@ -775,14 +775,15 @@ internal sealed class Boot
     internal static void Seed(string root, int version, string hubExe)
     {
         // Copies hubExe over Versions\N\Hub.exe, writes the marker with its hash and saves a fresh
-        // state with Active and Floor at N, without taking the lock. Save moves any earlier state
-        // file to .bak.
+        // state with Active and Floor at N, without taking the lock. The fresh state continues any
+        // earlier Seq, so Load prefers it over the earlier state that Save moves to .bak.
         var boot = new Boot(root);
+        var earlier = boot.Load();
         Directory.CreateDirectory(boot.VersionDir(version));
         File.Copy(hubExe, boot.HubExe(version), true);
         var sha = HashFile(boot.HubExe(version));
         File.WriteAllText(boot.Marker(version), sha);
-        boot.Save(new BootState { Active = version, ActiveSha = sha, Floor = version });
+        boot.Save(new BootState { Seq = earlier == null ? 0 : earlier.Seq, Active = version, ActiveSha = sha, Floor = version });
     }
 }
 }

@@ -16,7 +16,7 @@ public static class FilePolicy
     /// Kept per thread; null means the embedded list applies.
     /// </summary>
     [ThreadStatic] private static HashSet<string> channel;
-    private static readonly HashSet<string> @managed = LoadManaged();
+    private static readonly HashSet<string> managed = LoadManaged();
 
     public static void Select(IEnumerable<string> paths)
     {
@@ -68,8 +68,9 @@ public static class FilePolicy
         var seen = new HashSet<string>(release.files.Select(f=>f.path), StringComparer.OrdinalIgnoreCase);
         foreach (var f in release.files)
         {
-            // Each entry's seed flag must agree with whether its classified role casts to 1.
-            Patch.Require((int)Classify(f.path)==(f.seed ? 1 : 0), "Manifest incompatibil cu politica locală: " + f.path);
+            // Each entry's seed flag must agree with its classified role: InitializeOnce for a
+            // seed, Managed otherwise.
+            Patch.Require(Classify(f.path)==(f.seed ? FileRole.InitializeOnce : FileRole.Managed), "Manifest incompatibil cu politica locală: " + f.path);
             int i = f.path.IndexOf('/');
             // For "a/b/c" this checks "a" and "a/b", so a manifest that also lists "a" fails.
             while (i>=0) { Patch.Require(!seen.Contains(f.path.Substring(0,i)), "O cale din manifest este și fișier și director."); i = f.path.IndexOf('/', i+1); }

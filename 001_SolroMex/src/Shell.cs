@@ -16,7 +16,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -31,7 +30,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 using WinMedia = System.Windows.Media;
@@ -1518,7 +1516,7 @@ Brush art = ornate ? Skin.Panel.Fit(w, h, 28) : w >= 65 ? Skin.Menu : Skin.Windo
         // progress sits in a gauge layer whose parent is the footer frame, so this finds the
         // footer to leave out.
         DependencyObject footer = ((Canvas)progress.Parent).Parent;
-        foreach (SkinFrame panel in frames.Where(f => f.Ornate && (object)f != footer)) HomeHeader(panel, p);
+        foreach (SkinFrame panel in frames.Where(f => f.Ornate && f != footer)) HomeHeader(panel, p);
         SkinFrame[] plain = frames.Where(f => !f.Ornate).ToArray();
         foreach (SkinFrame f in plain) f.Face.Fill = Skin.Action;
         plain.Last().Face.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, AccentBrushKey);
@@ -1770,7 +1768,7 @@ obj.BeginAnimation(OpacityProperty, new DoubleAnimation(0.18, 1, TimeSpan.FromMi
             Run r = new Run(c0.ToString());
             // Reference comparison: only the shared Bronze instance gets the bronze digit
             // gradient, while a themed palette uses its Mark colour.
-            if (char.IsDigit(c0)) r.Foreground = (((object)p == (object)Bronze) ? Grad("#FFF1D8", "#B8975A", 90) : Grad("#FFF1D8", p.Mark, 90));
+            if (char.IsDigit(c0)) r.Foreground = ((p == Bronze) ? Grad("#FFF1D8", "#B8975A", 90) : Grad("#FFF1D8", p.Mark, 90));
             l.Inlines.Add(r);
         }
         l.Effect = new DropShadowEffect { BlurRadius = 5, ShadowDepth = 3, Opacity = 0.95 };

@@ -2,14 +2,6 @@
  * Declares the shared vocabulary for update work: how a file is treated, how a failure is classed,
  * what a retry decision carries and which phase the launcher is in.
  */
-using System;
-using System.Security.AccessControl;
-using System.Security.Authentication;
-using System.Security.Policy;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using Microsoft.Win32;
-
 public enum FileRole { Managed, InitializeOnce, Personal, Generated, Unknown }
 
 internal enum Failure { Temporary, Throttled, Range, Permanent, Cancelled }

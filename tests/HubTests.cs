@@ -145,11 +145,11 @@ public class HubTests
             g.Relocate(other, home.Games);
             Assert.Equal(Path.Combine(other, "oldschool"), g.Home);
             Assert.True(File.Exists(Path.Combine(other, "oldschool", "Client", "bin_metin2_dev.exe")));
-            var reopened = new hub::Installation(g.C, home.Registry.version);
+            var reopened = new hub::Installation(g.Channel, home.Registry.version);
             Assert.Equal(g.Home, reopened.Home);
             // Găsește jocul…: the setting is gone, the Client folder is picked.
             File.Delete(Path.Combine(home.Dir, "Launcher", "oldschool.path"));
-            hub::Installation lost = new hub::Installation(g.C, home.Registry.version);
+            hub::Installation lost = new hub::Installation(g.Channel, home.Registry.version);
             Assert.NotEqual(g.Home, lost.Home);
             lost.Run("probe").Wait();
             lost.Attach(lost.FindHome(Path.Combine(g.Home, "Client"), new[] { lost }), new[] { lost });
@@ -185,7 +185,7 @@ public class HubTests
     {
         using (var home = new HubHome())
         {
-            hub::Channel c = home.Game("oldschool").C;
+            hub::Channel c = home.Game("oldschool").Channel;
             long now = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             string json = "{\"id\":\"oldschool\",\"status\":\"online\",\"players\":42,\"sampledAt\":" + now
                 + ",\"patchText\":\"Week 3 | Fixes\\nBetter drops\",\"locales\":{\"en\":{\"tagline\":\"Classic\"},"
@@ -215,16 +215,16 @@ public class HubTests
         using (var home = new HubHome())
         {
             hub::Installation g = home.Game("oldschool");
-            g.C.feed = home.Url + "oldschool/feed.bin";
+            g.Channel.feed = home.Url + "oldschool/feed.bin";
             home.Feed(2, "online", "[{\"art\":\"court\",\"title\":\"Deschidere\",\"type\":\"Noutăți\",\"body\":\"Azi.\"}]");
             g.Run("probe").Wait();
-            Assert.Equal("Deschidere", g.C.content.news[0].title);
+            Assert.Equal("Deschidere", g.Channel.content.news[0].title);
             Assert.Equal("", g.FeedError);
             Assert.True(File.Exists(Path.Combine(home.Dir, "Launcher", "oldschool.feed")));
             home.Feed(1, "online", "[]");
             g.Run("probe").Wait();
             Assert.Equal("Conținut online indisponibil", g.FeedError);
-            Assert.Equal(2, g.C.content.revision);
+            Assert.Equal(2, g.Channel.content.revision);
             // A newer feed can hold distribution back; the cached one is taken again by a new hub.
             home.Feed(3, "coming_soon", "[]");
             g.Run("probe").Wait();
@@ -303,7 +303,7 @@ public class HubTests
                 Assert.Equal("Reparieren", hub::Locale.T("Repară"));
                 Assert.Equal("Ein anderer Hub-Vorgang läuft. Versuche es in ein paar Sekunden erneut.", boot::Messages.For(home.Dir, "busy"));
                 // newschool offers ro and en only, so a new game there falls back to en.
-                Assert.Equal("en", new hub::Installation(home.Game("newschool").C, home.Registry.version).Language);
+                Assert.Equal("en", new hub::Installation(home.Game("newschool").Channel, home.Registry.version).Language);
                 Assert.Throws<InvalidDataException>(() => hub::Patch.LanguagePage("xx"));
             }
             finally { hub::Locale.Use("ro"); }

@@ -186,6 +186,6 @@ sealed class HubHome : System.IDisposable
         File.WriteAllBytes(Path.Combine(Dir, "server", "oldschool", "feed.bin"),
             signed.Take(System.Array.IndexOf(signed, (byte)10) + 1).Concat(body).ToArray());
     }
-    internal hub::Installation Game(string id) { return Games.Single(g => g.C.id == id); }
+    internal hub::Installation Game(string id) { return Games.Single(g => g.Channel.id == id); }
     public void Dispose() { server.Dispose(); scratch.Dispose(); }
 }

@@ -26,7 +26,7 @@ internal class Installation
 	/// Stored in Active when the game processes cannot be counted, so ClientsKnown turns false.
 	/// </summary>
 	internal const int Unknown = -1;
-	internal readonly Channel C;
+	internal readonly Channel Channel;
 	internal readonly long HubVersion;
 	internal volatile Phase State;
 	internal volatile bool Busy;
@@ -87,13 +87,13 @@ internal class Installation
 	/// </summary>
 	internal Installation(Channel c, long version)
 	{
-		C = c;
+		Channel = c;
 		HubVersion = version;
 		Home = c.id == "hub" ? Registry.Data("Updater") : Patch.Target(Registry.Root, "Games/" + c.id);
 		if(c.id != "hub") LoadLocation();
 		LoadLanguage();
 	}
-	string LanguageFile { get { return Registry.Data(C.id + ".lang"); } }
+	string LanguageFile { get { return Registry.Data(Channel.id + ".lang"); } }
 	internal string LanguageConfig { get { return Patch.Target(Root, "data/locale.cfg"); } }
 	/// <summary>
 	/// Order of choice: the saved code if it is still offered, then the system locale, then "en",
@@ -101,9 +101,9 @@ internal class Installation
 	/// </summary>
 	void LoadLanguage()
 	{
-		if(C.languages == null || C.languages.Length == 0) return;
+		if(Channel.languages == null || Channel.languages.Length == 0) return;
 		string saved = File.Exists(LanguageFile) ? File.ReadAllText(LanguageFile).Trim() : null;
-		Language = saved != null && C.languages.Contains(saved) ? saved : C.languages.Contains(Locale.Code) ? Locale.Code : C.languages.Contains("en") ? "en" : C.languages[0];
+		Language = saved != null && Channel.languages.Contains(saved) ? saved : Channel.languages.Contains(Locale.Code) ? Locale.Code : Channel.languages.Contains("en") ? "en" : Channel.languages[0];
 	}
 	/// <summary>
 	/// Codes the channel does not offer are ignored; the choice is written as ASCII to the hub's
@@ -111,7 +111,7 @@ internal class Installation
 	/// </summary>
 	internal void ChooseLanguage(string code)
 	{
-		if(C.languages == null || !C.languages.Contains(code)) return;
+		if(Channel.languages == null || !Channel.languages.Contains(code)) return;
 		Language = code;
 		Patch.Store(LanguageFile, Encoding.ASCII.GetBytes(code));
 	}
@@ -125,9 +125,9 @@ internal class Installation
 		try
 		{
 			FileInfo f=new FileInfo(LanguageConfig);
-			if(!f.Exists || f.Length>4096 || C.languages == null) return null;
+			if(!f.Exists || f.Length>4096 || Channel.languages == null) return null;
 			string[] parts = File.ReadAllText(LanguageConfig).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-			return parts.Length >= 3 && C.languages.Contains(parts[2]) ? parts[2] : null;
+			return parts.Length >= 3 && Channel.languages.Contains(parts[2]) ? parts[2] : null;
 		}
 		catch(IOException) { return null; }
 		catch(UnauthorizedAccessException) { return null; }
@@ -172,7 +172,7 @@ internal class Installation
 	string Destination(string parent)
 	{
 		Patch.Require(Path.IsPathRooted(parent) && !parent.StartsWith("\\\\") && new DriveInfo(Path.GetPathRoot(parent)).DriveType == DriveType.Fixed, "Alege un disc local fix.");
-		string dest = Patch.Target(Path.GetFullPath(parent), C.id);
+		string dest = Patch.Target(Path.GetFullPath(parent), Channel.id);
 		Patch.Require(!Below(Registry.Root, dest) && !Below(dest, Registry.Data("Updater")) && !Below(dest, Path.Combine(Registry.Root, "Launcher")), "Director rezervat.");
 		return dest;
 	}
@@ -205,7 +205,7 @@ internal class Installation
 	/// </summary>
 	internal int CountGames()
 	{
-		string path = Patch.Target(Root, C.game);
+		string path = Patch.Target(Root, Channel.game);
 		int count = 0;
 		Process[] candidates = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
 		try
@@ -224,7 +224,7 @@ internal class Installation
 	internal void CheckProcess()
 	{
 		string root = Root;
-		string[] executables = new[]{C.game,C.config}.Where(x=>!string.IsNullOrEmpty(x)).ToArray();
+		string[] executables = new[]{Channel.game,Channel.config}.Where(x=>!string.IsNullOrEmpty(x)).ToArray();
 		Patch.CheckRunning(root, executables);
 	}
 	/// <summary>
@@ -266,8 +266,8 @@ internal class Installation
 		LocationWarning=null;
 		Forget();
 	}
-	string VerifiedFile { get { return Registry.Data(C.id+".verified"); } }
-	internal string DefaultHome { get { return Patch.Target(Registry.Root,"Games/"+C.id); } }
+	string VerifiedFile { get { return Registry.Data(Channel.id+".verified"); } }
+	internal string DefaultHome { get { return Patch.Target(Registry.Root,"Games/"+Channel.id); } }
 	internal bool IsDefault { get { return string.Equals(Home,DefaultHome,StringComparison.OrdinalIgnoreCase); } }
 	/// <summary>
 	/// Accepts the Client folder, the &lt;id&gt; folder itself, or a parent holding
@@ -276,23 +276,23 @@ internal class Installation
 	/// </summary>
 	internal string FindHome(string selection,Installation[] games)
 	{
-		Patch.Require(!Busy && C.Connected && Installed==0,"Reconectarea este disponibilă pentru un client neinstalat.");
+		Patch.Require(!Busy && Channel.Connected && Installed==0,"Reconectarea este disponibilă pentru un client neinstalat.");
 		string path=Path.GetFullPath(selection);
 		Patch.Plain(path);
-		C.Select();
+		Channel.Select();
 		DirectoryInfo chosen=new DirectoryInfo(path);
 		if(chosen.Name.Equals("Client",StringComparison.OrdinalIgnoreCase))chosen=chosen.Parent;
-		if(!chosen.Name.Equals(C.id,StringComparison.OrdinalIgnoreCase))
+		if(!chosen.Name.Equals(Channel.id,StringComparison.OrdinalIgnoreCase))
 		{
-			string namespaced = Patch.Target(chosen.FullName, "Games/" + C.id);
-			chosen = new DirectoryInfo(Directory.Exists(namespaced) ? namespaced : Patch.Target(chosen.FullName, C.id));
+			string namespaced = Patch.Target(chosen.FullName, "Games/" + Channel.id);
+			chosen = new DirectoryInfo(Directory.Exists(namespaced) ? namespaced : Patch.Target(chosen.FullName, Channel.id));
 		}
-		Patch.Require(chosen.Parent!=null && chosen.Name.Equals(C.id,StringComparison.OrdinalIgnoreCase),"Alege directorul "+C.id+" al ediției selectate.");
+		Patch.Require(chosen.Parent!=null && chosen.Name.Equals(Channel.id,StringComparison.OrdinalIgnoreCase),"Alege directorul "+Channel.id+" al ediției selectate.");
 		string dest=PreviewLocation(chosen.Parent.FullName,games);
 		string meta=Patch.Target(dest,".patch");
-		Patch.Require(Directory.Exists(meta)&&!File.Exists(Patch.Target(meta,"removed")),"Alege instalarea "+C.id+" cu directoarele Client și .patch.");
-		Patch.History evidence=Patch.LoadHistory(meta,C.key);
-		Patch.Require(evidence.records.Count>0&&evidence.records.All(e=>e.release.game==C.game),"Lipsește dovada semnată a instalării pentru această ediție.");
+		Patch.Require(Directory.Exists(meta)&&!File.Exists(Patch.Target(meta,"removed")),"Alege instalarea "+Channel.id+" cu directoarele Client și .patch.");
+		Patch.History evidence=Patch.LoadHistory(meta,Channel.key);
+		Patch.Require(evidence.records.Count>0&&evidence.records.All(e=>e.release.game==Channel.game),"Lipsește dovada semnată a instalării pentru această ediție.");
 		return dest;
 	}
 	internal void Attach(string selected,Installation[] games)
@@ -309,7 +309,7 @@ internal class Installation
 	/// </summary>
 	void SaveVerified()
 	{
-		if (C.id=="hub"||verified==null) return;
+		if (Channel.id=="hub"||verified==null) return;
 		try{Patch.Store(VerifiedFile,ProtectedData.Protect(Integrity.Save(verified,Root),null,DataProtectionScope.CurrentUser));}
 		catch(Exception e){Log(HubLog.Level.Warn,"verified not saved "+e.GetType().Name);}
 	}
@@ -452,7 +452,7 @@ internal class Installation
 			parent="./"+parent.Substring(Registry.Root.Length+1).Replace('\\','/');
 		Patch.Store(file,Encoding.UTF8.GetBytes(parent));
 	}
-	string Setting{get{return Registry.Data(C.id+".path");}}
+	string Setting{get{return Registry.Data(Channel.id+".path");}}
 	internal int Rehashed;
 	internal string Broken;
 	internal bool Launched;
@@ -461,14 +461,14 @@ internal class Installation
 	/// False while the feed is coming_soon or in development, distribution is paused, or the hub is
 	/// older than the feed's minimum version.
 	/// </summary>
-	internal bool DistributionEnabled { get { return C.Connected && C.content != null && C.content.enabled && C.content.minimumHub<=HubVersion && new[]{"coming_soon","development"}.Contains(C.content.status)==false && !C.content.DistributionPaused; } }
+	internal bool DistributionEnabled { get { return Channel.Connected && Channel.content != null && Channel.content.enabled && Channel.content.minimumHub<=HubVersion && new[]{"coming_soon","development"}.Contains(Channel.content.status)==false && !Channel.content.DistributionPaused; } }
 	internal bool CanInstall { get { return DistributionEnabled; } }
 	internal bool CanPlay
 	{
 		get
 		{
-			string s = C.CurrentStatus;
-			return s != "maintenance" && s != "offline" && !C.content.LaunchBlocked;
+			string s = Channel.CurrentStatus;
+			return s != "maintenance" && s != "offline" && !Channel.content.LaunchBlocked;
 		}
 	}
 	internal string LocationWarning;
@@ -481,7 +481,7 @@ internal class Installation
 	{
 		get
 		{
-			if (!Busy && !CanInstall) return C.content.status=="coming_soon"?"În curând":"Indisponibil";
+			if (!Busy && !CanInstall) return Channel.content.status=="coming_soon"?"În curând":"Indisponibil";
 			switch(State)
 			{
 				case Phase.Starting: return "Se deschide…";
@@ -536,7 +536,7 @@ internal class Installation
 		return string.Join(" <- ",parts)+" | "+string.Join(" | ",frames);
 	}
 	internal void Log(string msg){Log(HubLog.Level.Info,msg);}
-	internal void Log(HubLog.Level level,string msg){HubLog.Write(Registry.Data("Logs/"+C.id+".log"),level,C.id,msg);}
+	internal void Log(HubLog.Level level,string msg){HubLog.Write(Registry.Data("Logs/"+Channel.id+".log"),level,Channel.id,msg);}
 	/// <summary>
 	/// The state changes before the token is cancelled, so the UI shows Stopping at once; setting
 	/// the gate wakes a worker that is blocked while paused.
@@ -600,32 +600,32 @@ internal class Installation
 	/// </summary>
 	internal void Execute(string op, CancellationToken token)
 	{
-		C.Select();
+		Channel.Select();
 		if(op=="verify"){Forget();op="probe";}
 		if(op=="probe" || op=="poll")
 		{
 			// A 404 means the feed is not yet published and is not an error; other failures change
 			// an "online" status to "unknown" and record FeedError. The HTTP response is disposed
 			// either way.
-			if (C.content!=null)
+			if (Channel.content!=null)
 			{
-				try { C.content=C.Refresh();FeedError=""; }
+				try { Channel.content=Channel.Refresh();FeedError=""; }
 				catch(Exception e)
 				{
 					var we = e as WebException;var hr = we==null?null:we.Response as HttpWebResponse;
 					if(hr!=null && hr.StatusCode==HttpStatusCode.NotFound){FeedError="";Log("feed not published yet");}
 					else
 					{
-						if(C.content.status=="online")C.content.status="unknown";
+						if(Channel.content.status=="online")Channel.content.status="unknown";
 						FeedError="Conținut online indisponibil";Log("feed "+e.GetType().Name);
 					}
 					if(hr!=null)hr.Dispose();
 				}
 			}
 		}
-		if (!C.Connected)
+		if (!Channel.Connected)
 		{
-			Detail = C.content.status == "coming_soon" ? "Lansarea nu a fost anunțată." : "Canalul de distribuție nu este configurat.";
+			Detail = Channel.content.status == "coming_soon" ? "Lansarea nu a fost anunțată." : "Canalul de distribuție nu este configurat.";
 			State = Phase.Empty;return;
 		}
 		if(op == "remove") { Uninstall(); return; }
@@ -635,9 +635,9 @@ internal class Installation
 		// follows.
 		if(op == "poll")
 		{
-			if(C.content!=null && !DistributionEnabled) { Detail = C.content.Status; State = Phase.Empty; return; }
-			var mf = C.Manifest(token);
-			Release pr = C.Check(mf);
+			if(Channel.content!=null && !DistributionEnabled) { Detail = Channel.content.Status; State = Phase.Empty; return; }
+			var mf = Channel.Manifest(token);
+			Release pr = Channel.Check(mf);
 			Available = pr.version;Size = pr.files.Sum(f=>f.size);RequiredSpace = Estimate(pr);
 			Patch.Require(Available >= Installed,"Versiune anterioară respinsă.");
 			if(Installed > 0 && Available > Installed) { State = Phase.Update; Detail = "Este disponibilă o versiune nouă"; }
@@ -652,7 +652,7 @@ internal class Installation
 			Installed=Available=Size=Occupied=0;HasConfig=false;
 			if(Directory.Exists(Meta) && !File.Exists(Removed))
 			{
-				Patch.History evidence=Patch.LoadHistory(Meta,C.key);
+				Patch.History evidence=Patch.LoadHistory(Meta,Channel.key);
 				if(evidence.installed!=null)
 				{
 					Installed=evidence.installed.release.version;
@@ -660,18 +660,18 @@ internal class Installation
 				}
 				if(evidence.intents.Count>0){State=Phase.Repair;Detail="Instalare întreruptă. Reia verificarea.";return;}
 			}
-			if(C.content!=null && !DistributionEnabled)
+			if(Channel.content!=null && !DistributionEnabled)
 			{
-				Detail=C.content.minimumHub>HubVersion?"Actualizează Hub-ul.":C.content.Status;
+				Detail=Channel.content.minimumHub>HubVersion?"Actualizează Hub-ul.":Channel.content.Status;
 				State=Phase.Empty;return;
 			}
-			byte[] wire=C.Manifest(token);
-			Release check = C.Check(wire);
+			byte[] wire=Channel.Manifest(token);
+			Release check = Channel.Check(wire);
 			Available=check.version;Size=check.files.Sum(x=>x.size);RequiredSpace=Estimate(check);
 			if(Installed==0){State=Phase.Empty;Partial=HasPartial();Detail=LocationWarning??(Partial?"Descărcare întreruptă. Continuă de unde a rămas.":"Pregătit pentru instalare");return;}
 			Patch.Require(Available>=Installed,"Versiune anterioară respinsă.");
 			if(Installed<Available){State=Phase.Update;Detail="Este disponibilă o versiune nouă";return;}
-			Patch.History history=Patch.LoadHistory(Meta,C.key);
+			Patch.History history=Patch.LoadHistory(Meta,Channel.key);
 			if(!history.ready||!history.installed.wire.SequenceEqual(wire)){State=Phase.Repair;Detail="Verifică instalarea";return;}
 			try
 			{
@@ -707,8 +707,8 @@ internal class Installation
 		}
 		// Installing, updating and repairing go through here. They stop while any game window
 		// runs, and a failed count stores Unknown before throwing.
-		Patch.Require(C.content==null||CanInstall,"Canal indisponibil.");
-		if(C.id != "hub")
+		Patch.Require(Channel.content==null||CanInstall,"Canal indisponibil.");
+		if(Channel.id != "hub")
 		{
 			int active;
 			try { active = CountGames(); } catch(Exception e) { Active = Unknown; throw new IOException("Nu pot verifica dacă jocul rulează. Operațiunea a fost oprită.", e); }
@@ -718,7 +718,7 @@ internal class Installation
 		State=Phase.Queued;Detail="În așteptare";
 		// Hub work gets priority 100 and games 50 in the shared scheduler; the lease is held for
 		// the whole sync.
-		using(var lease=Scheduler.Default.Begin(Home,C.id=="hub"?100:50,token))
+		using(var lease=Scheduler.Default.Begin(Home,Channel.id=="hub"?100:50,token))
 		{
 		State=Phase.Checking;Detail="Verificare manifest";
 		Stopwatch clock=Stopwatch.StartNew();long last=0;
@@ -728,7 +728,7 @@ internal class Installation
 		Patch.Download attempt=(item,dest,max,ct,p)=>
 		{
 			long prev=dest.Position;
-			C.Get(item,dest,max,ct,p==null?null:new Action<long>(
+			Channel.Get(item,dest,max,ct,p==null?null:new Action<long>(
 				delegate(long n){gate.Wait(ct);ct.ThrowIfCancellationRequested();if(n>prev)RateLimiter.Wait(n-prev,ct);prev=n;p(n);}));
 		};
 		// Holds a transfer slot around the retrying download; after a retry the slot is taken
@@ -748,20 +748,20 @@ internal class Installation
 					ct.WaitHandle.WaitOne(ms);ct.ThrowIfCancellationRequested();gate.Wait(ct);
 					slot=Scheduler.Default.Transfer(50,ct);
 					clock.Restart();last=Done;
-				},C.local==null,item=="release-v2.bin");
+				},Channel.local==null,item=="release-v2.bin");
 			}
 			finally{slot.Dispose();}
 			if(item=="release-v2.bin")
 			{
-				var check=C.Check(((MemoryStream)dest).ToArray());
-				if(C.content==null)Patch.Require(check.version>HubVersion,"Hub-ul este la zi.");
+				var check=Channel.Check(((MemoryStream)dest).ToArray());
+				if(Channel.content==null)Patch.Require(check.version>HubVersion,"Hub-ul este la zi.");
 				Available=check.version;Size=check.files.Sum(f=>f.size);
 			}
 		};
 		// Stage progress below 90 is scaled to 0–30 (p=60 gives 20), 90 and above is shown as is,
 		// and Percent never goes down. Pausing applies only before commit; 90 and above marks
 		// Commit.
-		Action<string,int> byte2=(s,p)=>
+		Action<string,int> status=(s,p)=>
 		{
 			Detail=s;
 			Percent=Math.Max(Percent,p>=90?p:p/3);
@@ -778,11 +778,11 @@ internal class Installation
 			if(n==0){clock.Restart();last=0;}
 			if(clock.ElapsedMilliseconds>=350){Speed=Math.Max(0,(n-last)*1000/clock.ElapsedMilliseconds);clock.Restart();last=n;}
 		};
-		Release release = Patch.Sync(Home,C.key,fetch,token,byte2,n=>FilePercent=Math.Max(0,n),null,false,meter,false,C.config,C.local==null?ParallelDownloads:1);
+		Release release = Patch.Sync(Home,Channel.key,fetch,token,status,n=>FilePercent=Math.Max(0,n),null,false,meter,false,Channel.config,Channel.local==null?ParallelDownloads:1);
 		// The removed marker goes away only after a successful sync, so an uninstalled client
 		// becomes installed again.
 		File.Delete(Removed);
-		if(C.id!="hub"&&Installed!=release.version)Log("installed v"+release.version);
+		if(Channel.id!="hub"&&Installed!=release.version)Log("installed v"+release.version);
 		Finish(release);
 		Log("verified v"+release.version);
 		}
@@ -798,14 +798,14 @@ internal class Installation
 		Patch.Require(CanInstall && (op != "play" || CanPlay) && Installed > 0 && verified != null && !File.Exists(Removed), "Verifică instalarea înainte de pornire.");
 		using(var busy=File.Open(Patch.Target(Meta,"install.lock"),FileMode.OpenOrCreate,FileAccess.Write,FileShare.None))
 		{
-		byte[] wire = C.Manifest(token);
-		Release release = C.Check(wire);
+		byte[] wire = Channel.Manifest(token);
+		Release release = Channel.Check(wire);
 		Available=release.version;
 		if(Available>Installed){State=Phase.Update;Detail="Este disponibilă o versiune nouă";return;}
 		Patch.Require(Available==Installed,"Versiune anterioară respinsă.");
-		Patch.History evidence=Patch.LoadHistory(Meta,C.key);
+		Patch.History evidence=Patch.LoadHistory(Meta,Channel.key);
 		if(!evidence.ready||!evidence.installed.wire.SequenceEqual(wire)||!Unchanged(release,token)){State=Phase.Repair;Detail="Fișiere modificate. Verifică sau repară instalarea.";return;}
-		string target = op == "play" ? C.game : C.config;
+		string target = op == "play" ? Channel.game : Channel.config;
 		Entry launchEntry=release.files.SingleOrDefault(x=>x.path==target&&!x.seed);
 		Patch.Require(launchEntry!=null,"Executabil absent din versiunea semnată.");
 		// session.lock is held exclusively until the configurator exits or the game's start check
@@ -813,7 +813,7 @@ internal class Installation
 		using(var session=File.Open(Patch.Target(Meta,"session.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))
 		{
 			if(op=="config")CheckProcess();
-			else if(!string.IsNullOrEmpty(C.config))Patch.CheckRunning(Root,new[]{C.config});
+			else if(!string.IsNullOrEmpty(Channel.config))Patch.CheckRunning(Root,new[]{Channel.config});
 			// The language is written only when no game copy runs, so a running client's config is
 			// not changed under it.
 			Active=CountGames();
@@ -826,7 +826,7 @@ internal class Installation
 				Patch.Require(input.Length==launchEntry.size&&Patch.Hash(input)==launchEntry.sha256,"Executabil modificat.");
 				// For the configurator, the settings file's write time is noted before start; if
 				// it changed after exit, the hub applies the client settings.
-				string settings=op=="config"&&C.id!="hub"?Patch.Target(Root,"metin2.cfg"):null;
+				string settings=op=="config"&&Channel.id!="hub"?Patch.Target(Root,"metin2.cfg"):null;
 				DateTime before=settings==null?DateTime.MinValue:File.GetLastWriteTimeUtc(settings);
 				using(Process p=Process.Start(new ProcessStartInfo(exe){UseShellExecute=false,WorkingDirectory=Path.GetDirectoryName(exe)}))
 				{
@@ -860,7 +860,7 @@ internal class Installation
 	{
 		Installed=Available=r.version;Occupied=Size=r.files.Sum(x=>x.size);
 		RequiredSpace=Estimate(r);
-		HasConfig=r.files.Any(f=>f.path==C.config&&!f.seed);
+		HasConfig=r.files.Any(f=>f.path==Channel.config&&!f.seed);
 		Percent=FilePercent=100;State=Phase.Ready;
 		Detail="Client verificat și pregătit";
 	}
@@ -882,12 +882,12 @@ internal class Installation
 	/// </summary>
 	internal void Uninstall()
 	{
-		C.Select();
+		Channel.Select();
 		using(var busy=File.Open(Patch.Target(Meta,"install.lock"),FileMode.OpenOrCreate,FileAccess.Write,FileShare.None))
 		{
 		CheckProcess();
-		Release installed=Patch.Ready(Meta,C.key);
-		Patch.Require(installed.game==C.game,"Alt client.");
+		Release installed=Patch.Ready(Meta,Channel.key);
+		Patch.Require(installed.game==Channel.game,"Alt client.");
 		State=Phase.Commit;Detail="Dezinstalare";
 		foreach(Entry f in installed.files.Where(x=>!x.seed))
 		{

@@ -121,8 +121,8 @@ internal class Program
     internal static void Restart(Installation updater)
     {
         string self = Patch.Target(updater.Root, "SolroMex.exe");
-        updater.C.Select();
-        Release manifest = Patch.Ready(updater.Meta, updater.C.key);
+        updater.Channel.Select();
+        Release manifest = Patch.Ready(updater.Meta, updater.Channel.key);
         Entry next = manifest.files.Single();
         string helper = Patch.Target(Registry.Root, "SolroMex.exe");
         Patch.Require(System.IO.File.Exists(helper), "Lipsește SolroMex.exe (bootstrapper). Descarcă din nou arhiva Hub.");

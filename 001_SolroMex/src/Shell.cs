@@ -375,7 +375,7 @@ tray.ShowBalloonTip(4000, "LanraNia Hub", text, Forms.ToolTipIcon.Info);
     /// </summary>
     string[] Records(Installation g, bool all)
     {
-        string path = Registry.Data("Logs/" + g.C.id + ".log");
+        string path = Registry.Data("Logs/" + g.Channel.id + ".log");
         if (!File.Exists(path)) return new string[0];
         // Fuller pattern: after the timestamp and an optional "LEVEL word s=hex" prefix, the line
         // is an installed, rollback or verified version, an uninstall, or "word SomeException
@@ -409,7 +409,7 @@ return recent.Reverse().ToArray();
         Page(L("Istoric instalări", "Installation history"), true);
         foreach (Installation g in games.Concat(new[] { updater }))
         {
-            Note(g == updater ? "LanraNia Hub" : g.C.Label, true);
+            Note(g == updater ? "LanraNia Hub" : g.Channel.Label, true);
             foreach (string row in Records(g, false).DefaultIfEmpty("—")) Note(row);
         }
     }
@@ -439,14 +439,14 @@ return recent.Reverse().ToArray();
         text.AppendLine("LanraNia v" + reg.version + " / " + Environment.OSVersion + " / " + Locale.Code + " / UTC " + DateTime.UtcNow.ToString("s"));
         foreach (Installation g in games.Concat(new[] { updater }))
         {
-            text.AppendLine(g.C.id + " " + g.State + " v" + g.Installed + " -> v" + g.Available + " " + g.Percent + "% active=" + g.Active + " configured=" + g.C.Connected + " integrity=" + g.LastIntegrity);
+            text.AppendLine(g.Channel.id + " " + g.State + " v" + g.Installed + " -> v" + g.Available + " " + g.Percent + "% active=" + g.Active + " configured=" + g.Channel.Connected + " integrity=" + g.LastIntegrity);
             foreach (string row in Records(g, true)) text.AppendLine(row);
         }
 // AppendLine ends lines with "\r\n", so the status text is split on '\n' and the trailing '\r' is
 // trimmed.
 var sections = new List<KeyValuePair<string, IEnumerable<string>>> { new KeyValuePair<string, IEnumerable<string>>("status", text.ToString().Split('\n').Select(x => x.TrimEnd('\r'))) };
 foreach (Installation g in games.Concat(new[] { updater }))
-sections.Add(new KeyValuePair<string, IEnumerable<string>>(g.C.id + ".log", HubLog.Tail(Registry.Data("Logs/" + g.C.id + ".log"), 150)));
+sections.Add(new KeyValuePair<string, IEnumerable<string>>(g.Channel.id + ".log", HubLog.Tail(Registry.Data("Logs/" + g.Channel.id + ".log"), 150)));
 foreach (string name in new[] { "hub.log", "bootstrap.log" })
 sections.Add(new KeyValuePair<string, IEnumerable<string>>(name, HubLog.Tail(Path.Combine(Registry.Root, "Launcher", "Logs", name), 150)));
 return HubLog.Export("hub v" + reg.version + " / " + Environment.OSVersion + " / " + Locale.Code + " / UTC " + DateTime.UtcNow.ToString("s"), sections, 262144);
@@ -525,13 +525,13 @@ return HubLog.Export("hub v" + reg.version + " / " + Environment.OSVersion + " /
 // with auto-update off.
 var multi = reg.channels.Any(c => c.content != null && c.content.minimumHub > reg.version);
         if (!autoUpdate && !multi) return;
-        if (checkingHub || updater.Busy || !updater.C.Connected || games.Any(g => g.Busy)) return;
+        if (checkingHub || updater.Busy || !updater.Channel.Connected || games.Any(g => g.Busy)) return;
         checkingHub = true;
         try
         {
             try
             {
-Channel c = updater.C;
+Channel c = updater.Channel;
 long version = await Task.Run(() => c.Check(c.Manifest(portalStop.Token)).version);
 // Checks again after the await, because the hub may have started shutting down while the manifest
 // was being fetched.
@@ -643,10 +643,10 @@ return folder.ShowDialog() == Forms.DialogResult.OK ? folder.SelectedPath : null
     /// </summary>
     void Locate(Installation g)
     {
-    string chosen = Pick("Selectează folderul " + g.C.id + " sau subfolderul Client. Fișierele rămân în locația actuală.");
+    string chosen = Pick("Selectează folderul " + g.Channel.id + " sau subfolderul Client. Fișierele rămân în locația actuală.");
     if (chosen == null) return;
         string home = g.FindHome(chosen, games);
-    if (Ask(g.C.Label, "Conectezi această instalare la Hub?\n" + home + "\nFișierele rămân pe loc și vor fi verificate.",
+    if (Ask(g.Channel.Label, "Conectezi această instalare la Hub?\n" + home + "\nFișierele rămân pe loc și vor fi verificate.",
         "Renunță", "Conectează") != 1) return;
         g.Attach(home, games);
 Start(g, "probe");
@@ -688,13 +688,13 @@ System.Windows.Shapes.Rectangle banner = Picture(dialog, p.Modern ? "dragon" : "
 banner.OpacityMask = Grad("#20FFFFFF", "#DFFFFFFF", 0);
         Rect(dialog, 8, 8, 668, 105, Grad("#AD141416", "#00000000", 0));
         Txt(dialog, Locale.T("Instalează").ToUpperInvariant() + "   /   " + reg.brand.ToUpperInvariant(), 32, 24, 520, 13, p.Gold, false, "Segoe UI Semibold");
-        Txt(dialog, g.C.edition + "   ·   Lv. 1–" + g.C.level, 30, 49, 570, 29, "#F2E6D1", false, "Georgia", true);
+        Txt(dialog, g.Channel.edition + "   ·   Lv. 1–" + g.Channel.level, 30, 49, 570, 29, "#F2E6D1", false, "Georgia", true);
         Rect(dialog, 9, 112, 665, 1, B(p.Edge));
 Small(dialog, 604, 24, 48, "×", Dismiss, true);
 Txt(dialog, hubFolder ? "În folderul Hub-ului" : "Locație personalizată", 32, 133, 417, 19, "#F2E6D1", false, "Segoe UI Semibold");
     Link(dialog, 505, 128, 148, "Schimbă…", delegate
     {
-string folder = Pick("Alege folderul părinte. Se va crea automat " + g.C.id + "\\Client.");
+string folder = Pick("Alege folderul părinte. Se va crea automat " + g.Channel.id + "\\Client.");
         if (folder != null) InstallDialog(g, folder);
     });
         TextBox location = Put(dialog, new TextBox { Text = Path.Combine(dest, "Client"), TextWrapping = TextWrapping.Wrap, IsReadOnly = true,
@@ -749,8 +749,8 @@ start.IsEnabled = available >= need;
             Canvas session = new Canvas { Width = 696, Height = 146 };
             page.Children.Add(session);
             Rect(session, 1, 1, 692, 130, B("#1B1B1D"));
-        Picture(session, g == updater ? "court" : g.C.theme == "classic" ? "village" : "dragon", 12, 13, 114, 77);
-            Txt(session, g == updater ? reg.brand + " Hub" : g.C.Label, 146, 16, 344, 19, "#F2E6D1", false, "Georgia", true);
+        Picture(session, g == updater ? "court" : g.Channel.theme == "classic" ? "village" : "dragon", 12, 13, 114, 77);
+            Txt(session, g == updater ? reg.brand + " Hub" : g.Channel.Label, 146, 16, 344, 19, "#F2E6D1", false, "Georgia", true);
             TextBlock status = Txt(session, "", 146, 48, 524, 15, "#D1C6B4");
             TextBlock stats = Txt(session, "", 146, 73, 525, 14, "#BCB7AE");
             Rect(session, 12, 105, 657, 6, B("#100F10"));
@@ -946,11 +946,11 @@ byte[] previous = null; string etag = null; bool offline = false; int delay;
 // Long-poll channels come back after 500 ms because the server holds the request. Others wait 20 s
 // while visible and 40 s when hidden or minimized, plus up to 3 s. Without a URL the loop ticks
 // every 1 s.
-if (!string.IsNullOrEmpty(game.C.liveUrl)) delay = game.C.longPoll ? 500 : (IsVisible && WindowState != WindowState.Minimized ? 20000 : 40000) + jitter.Next(0, 3000);
+if (!string.IsNullOrEmpty(game.Channel.liveUrl)) delay = game.Channel.longPoll ? 500 : (IsVisible && WindowState != WindowState.Minimized ? 20000 : 40000) + jitter.Next(0, 3000);
 else delay = 1000;
             try
             {
-                Channel c = game.C;
+                Channel c = game.Channel;
                 CancellationToken token = portalStop.Token;
                 // etag is a captured local, so the value ReadPortal writes by ref is sent on the
                 // next pass.
@@ -959,18 +959,18 @@ else delay = 1000;
                 byte[] snapshot = body;
                 // null for a 304, for a missing URL, or for bytes identical to the previous body,
                 // in which case nothing is parsed.
-                Board fresh = body == null || previous != null && previous.SequenceEqual(snapshot) ? null : Board.Read(game.C.id, snapshot);
+                Board fresh = body == null || previous != null && previous.SequenceEqual(snapshot) ? null : Board.Read(game.Channel.id, snapshot);
                 // A null body leaves previous unchanged, so a later identical body is still
                 // recognized as unchanged.
                 if (body != null) previous = snapshot;
                 if (fresh != null)
                 {
-Board before = game.C.board as Board;
+Board before = game.Channel.board as Board;
             // Serializing both locale sets to JSON and comparing the strings detects text changes
             // without a custom equality check.
             bool changed = before == null || new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(before.locales)
             != new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(fresh.locales);
-                    game.C.board = fresh;
+                    game.Channel.board = fresh;
                     if (changed && selected == game) Body(false);
                     Refresh();
                 }
@@ -984,7 +984,7 @@ Board before = game.C.board as Board;
                 // Clearing the ETag forces a full fetch after recovery.
                 offline = true; etag = null;
 // After an error the wait is 30–35 s, or 5 s when the channel has no URL.
-delay = string.IsNullOrEmpty(game.C.liveUrl) ? 5000 : 30000 + jitter.Next(0, 5000);
+delay = string.IsNullOrEmpty(game.Channel.liveUrl) ? 5000 : 30000 + jitter.Next(0, 5000);
             }
             try { await Task.Delay(delay, portalStop.Token); }
             catch (OperationCanceledException) { return; }
@@ -1010,7 +1010,7 @@ delay = string.IsNullOrEmpty(game.C.liveUrl) ? 5000 : 30000 + jitter.Next(0, 500
     /// </summary>
     void Go(string key, Action fallback)
     {
-        string url = selected.C.PageUrl(key, Locale.Code);
+        string url = selected.Channel.PageUrl(key, Locale.Code);
         if (url != null) Web(url); else if (fallback != null) fallback();
     }
 
@@ -1112,8 +1112,8 @@ Hit(patches, 12, y, 419, 65, a.title, delegate { ArticlePage(a); });}
 
     void PatchList()
     {
-        Page("Patch Notes" + "   •   " + selected.C.edition);
-foreach (Article a in PatchesFor(selected.C)) Option(a.title, delegate { ArticlePage(a); });
+        Page("Patch Notes" + "   •   " + selected.Channel.edition);
+foreach (Article a in PatchesFor(selected.Channel)) Option(a.title, delegate { ArticlePage(a); });
     }
 
     /// <summary>
@@ -1244,7 +1244,7 @@ foreach (Installation game in games) SetGameLanguage(game, id);
 /// </summary>
 void SetGameLanguage(Installation g, string id)
 {
-if (g.C.languages == null || !g.C.languages.Contains(id)) return;
+if (g.Channel.languages == null || !g.Channel.languages.Contains(id)) return;
 g.ChooseLanguage(id);
 // Any exception from the process check or the file change is logged as deferred instead of being
 // shown.
@@ -1260,10 +1260,10 @@ catch (Exception error) { g.Log("language deferred " + error.GetType().Name); }
 void GameLanguagePage(Installation g)
 {
 g.AdoptClientLanguage();
-Page(Locale.T("Limba jocului") + "   •   " + g.C.Label, false, 519);
+Page(Locale.T("Limba jocului") + "   •   " + g.Channel.Label, false, 519);
 WrapPanel options = new WrapPanel { Width = 705 };
 page.Children.Add(options);
-foreach (string id in g.C.languages.Where(Locale.Names.ContainsKey)) {
+foreach (string id in g.Channel.languages.Where(Locale.Names.ContainsKey)) {
 Canvas cell = new Canvas { Width = 234, Height = 54 };
 options.Children.Add(cell);
 Small(cell, 2, 3, 225, Locale.Names[id], delegate { SetGameLanguage(g, id); Client(); }, id == g.Language);
@@ -1451,7 +1451,7 @@ Brush art = ornate ? Skin.Panel.Fit(w, h, 28) : w >= 65 ? Skin.Menu : Skin.Windo
     /// </summary>
     static void CardRim(Canvas c, bool selected, Palette theme)
     {
-        Paint(c, 0, 0, c.Width, c.Height, selected ? (theme.Modern ? Skin.Selected250 : Skin.Selected) : Skin.Card);
+        Paint(c, 0, 0, c.Width, c.Height, selected ? (theme.Modern ? Skin.ModernSelected : Skin.Selected) : Skin.Card);
     }
 
     /// <summary>
@@ -1460,7 +1460,7 @@ Brush art = ornate ? Skin.Panel.Fit(w, h, 28) : w >= 65 ? Skin.Menu : Skin.Windo
     static void BoardSurface(Canvas c, Palette theme, double header)
     {
         SkinFrame frame = (SkinFrame)c;
-        frame.Face.Fill = (theme.Modern ? Skin.Board250 : Skin.Board).Fit(c.Width, c.Height, header);
+        frame.Face.Fill = (theme.Modern ? Skin.ModernBoard : Skin.Board).Fit(c.Width, c.Height, header);
     }
 
     /// <summary>
@@ -1511,7 +1511,7 @@ Brush art = ornate ? Skin.Panel.Fit(w, h, 28) : w >= 65 ? Skin.Menu : Skin.Windo
     void HomeFinish(Palette p)
     {
         scene.Resources[AccentBrushKey] = p.Modern ? Skin.Indigo : Skin.Wine;
-        scene.Resources[AccentWindowKey] = p.Modern ? Skin.Close250 : Skin.Close;
+        scene.Resources[AccentWindowKey] = p.Modern ? Skin.ModernClose : Skin.Close;
         IEnumerable<SkinFrame> frames = main.Children.OfType<SkinFrame>();
         // progress sits in a gauge layer whose parent is the footer frame, so this finds the
         // footer to leave out.
@@ -1728,16 +1728,16 @@ return Shell.FinishBrush(new CroppedBitmap(sheet, new Int32Rect(x, y, w, h)));
         internal static readonly ImageBrush Indigo = Region(surfaces, 1360, 490, 205, 64);
         internal static readonly ImageBrush Window = Region(surfaces, 1150, 490, 65, 60);
         internal static readonly ImageBrush Close = Region(surfaces, 1218, 490, 65, 60);
-        internal static readonly ImageBrush Close250 = Region(surfaces, 1286, 490, 65, 60);
+        internal static readonly ImageBrush ModernClose = Region(surfaces, 1286, 490, 65, 60);
         internal static readonly ImageBrush Version = Region(surfaces, 830, 490, 315, 69);
         internal static readonly ImageBrush Status = Region(surfaces, 0, 606, 641, 46);
         internal static readonly ImageBrush Banner = Region(edging, 0, 0, 1294, 218);
         internal static readonly ImageBrush Divider = Region(edging, 972, 224, 296, 29);
         internal static readonly ImageBrush Card = Region(edging, 0, 224, 320, 116);
         internal static readonly ImageBrush Selected = Region(edging, 324, 224, 320, 116);
-        internal static readonly ImageBrush Selected250 = Region(edging, 648, 224, 320, 116);
+        internal static readonly ImageBrush ModernSelected = Region(edging, 648, 224, 320, 116);
 internal static readonly PanelArt Board = new PanelArt(Region(surfaces, 0, 108, 558, 310), 60);
-internal static readonly PanelArt Board250 = new PanelArt(Region(surfaces, 560, 108, 558, 310), 60);
+internal static readonly PanelArt ModernBoard = new PanelArt(Region(surfaces, 560, 108, 558, 310), 60);
 internal static readonly PanelArt Panel = new PanelArt(Region(surfaces, 0, 422, 820, 177), 33);
     }
 
@@ -1981,7 +1981,7 @@ Jewel(side, 17, 68, 302, p);
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled }, 12, 79, 311, 282);
 foreach (Installation g in games)
         {
-            Channel c = g.C;
+            Channel c = g.Channel;
         Canvas cell = new Canvas { Width = 304, Height = 139 };
         list.Children.Add(cell);
             SkinFrame frame = Frame(cell, 1, 3, 302, 126, p, true);
@@ -2031,7 +2031,7 @@ Txt(side, reg.brand + " Hub   •   v" + reg.version, 7, 706, 320, 14, "#D1C6B4"
     void Body(bool transition)
     {
         main.Children.Clear();
-        Channel c = selected.C;
+        Channel c = selected.Channel;
 Content data = c.content;
 // palette drives Refresh colours, WindowButton hover and Prompt styling until the next Body.
 palette = new Palette(c.theme == "modern");
@@ -2097,7 +2097,7 @@ HomeFinish(p);
 foreach (KeyValuePair<Installation, TextBlock> pair in badges) pair.Value.Text = Locale.T(pair.Key.Badge);
         foreach (KeyValuePair<Installation, TextBlock> pair in statuses)
         {
-            Channel c = pair.Key.C;
+            Channel c = pair.Key.Channel;
             string text = "●  " + Locale.T(c.StatusLabel);
             // Recolouring only on a change avoids allocating a brush for every card on each tick.
             if (pair.Value.Text != text)
@@ -2106,38 +2106,38 @@ foreach (KeyValuePair<Installation, TextBlock> pair in badges) pair.Value.Text =
                 pair.Value.Foreground = B(c.CurrentStatus == "online" ? "#B5E5A0" : "#D1C6B4");
             }
         }
-        string state = "●   " + Locale.T(g.C.StatusLabel);
+        string state = "●   " + Locale.T(g.Channel.StatusLabel);
         if (statusLine.Text != state)
         {
         statusLine.Text = state;
-        statusLine.Foreground = B(g.C.CurrentStatus == "online" ? "#B5E5A0"
-            : g.C.CurrentStatus == "offline" ? "#FFAAA0" : palette.Gold);
+        statusLine.Foreground = B(g.Channel.CurrentStatus == "online" ? "#B5E5A0"
+            : g.Channel.CurrentStatus == "offline" ? "#FFAAA0" : palette.Gold);
         }
         // The player count shows only when the board is fresh, the server is online and a count
         // exists. Otherwise a dash is shown.
-        LiveStatus live = g.C.board;
-        playerLine.Text = Locale.T("Jucători online") + "   " + (live != null && live.Fresh && g.C.CurrentStatus == "online" && live.players.HasValue ? live.players.Value.ToString("N0") : "—");
+        LiveStatus live = g.Channel.board;
+        playerLine.Text = Locale.T("Jucători online") + "   " + (live != null && live.Fresh && g.Channel.CurrentStatus == "online" && live.players.HasValue ? live.players.Value.ToString("N0") : "—");
         foreach (KeyValuePair<Installation, TextBlock> pair in rows)
             pair.Value.Text = pair.Key.Detail + "   " + pair.Key.Percent + "%   " + pair.Key.Metrics;
         if (refreshDialog != null) refreshDialog();
-        versions.Text = g.C.Label + "    •    " + Locale.T("Instalat") + "  " + (g.Installed == 0 ? "—" : "v" + g.Installed)
+        versions.Text = g.Channel.Label + "    •    " + Locale.T("Instalat") + "  " + (g.Installed == 0 ? "—" : "v" + g.Installed)
             + "    •    " + Locale.T("Disponibil") + "  " + (g.Available == 0 ? "—" : "v" + g.Available);
         if (g.Active > 0) versions.Text += "   •   " + Locale.T("Joc pornit") + " × " + g.Active;
         // Later assignments override earlier ones. Detail first falls back to the status label
         // when it is empty or when an idle server is offline or in maintenance. A content message
         // or a launch-blocked notice then replaces it. Last come the warnings that clients cannot
         // be counted (-1) or are still running.
-        detail.Text = Locale.T(string.IsNullOrEmpty(g.Detail) || (!g.Busy && (g.C.CurrentStatus == "offline" || g.C.CurrentStatus == "maintenance"))
-        ? g.C.StatusLabel : g.Detail);
+        detail.Text = Locale.T(string.IsNullOrEmpty(g.Detail) || (!g.Busy && (g.Channel.CurrentStatus == "offline" || g.Channel.CurrentStatus == "maintenance"))
+        ? g.Channel.StatusLabel : g.Detail);
         detail.ToolTip = g.Detail;
         // The content message is considered only while idle and when the content is loaded.
-        if (!g.Busy && g.C.content != null)
+        if (!g.Busy && g.Channel.content != null)
         {
-            if (g.C.content.LaunchBlocked || g.C.CurrentStatus == "maintenance" || g.C.CurrentStatus == "offline")
+            if (g.Channel.content.LaunchBlocked || g.Channel.CurrentStatus == "maintenance" || g.Channel.CurrentStatus == "offline")
             {
-                string message = g.C.content.Message;
+                string message = g.Channel.content.Message;
                 if (!string.IsNullOrEmpty(message)) detail.Text = message;
-                else if (g.C.content.LaunchBlocked) detail.Text = L("Lansarea jocului este oprită temporar.", "Launching the game is temporarily disabled.");
+                else if (g.Channel.content.LaunchBlocked) detail.Text = L("Lansarea jocului este oprită temporar.", "Launching the game is temporarily disabled.");
             }
         }
         // A count of -1 from Scan blocks the update state, so the user is told the check is being
@@ -2271,7 +2271,7 @@ Process.Start(new ProcessStartInfo(SiteLanguage(Registry.Web(url)).AbsoluteUri) 
         Note(L("Trei regate, două ediții", "Three kingdoms, two editions"), true);
         Note(L("Old School păstrează atmosfera anului 2009, cu un parcurs PvM Medium până la nivelul 99. New School pregătește o nouă aventură până la nivelul 250.", "Old School brings the spirit of 2009 to a medium-paced PvM journey to level 99. New School is preparing a new adventure to level 250."));
         Option(Locale.T("Prezentare"), () => Go("Prezentare", Overview));
-        if (updater.C.Connected) Option(label, UpdateHub, !updater.Busy);
+        if (updater.Channel.Connected) Option(label, UpdateHub, !updater.Busy);
     }
 
     void Downloads() { TransferPage(); }
@@ -2284,9 +2284,9 @@ Process.Start(new ProcessStartInfo(SiteLanguage(Registry.Web(url)).AbsoluteUri) 
         Page("Gestionare instalări", true);
         foreach (Installation g in games)
         {
-            Note(g.C.Label + "    •    " + g.Badge, true);
+            Note(g.Channel.Label + "    •    " + g.Badge, true);
             Note(g.Root); Note(Locale.T("Pachet") + "   " + Installation.Bytes(g.Occupied));
-string label = Locale.T("Opțiuni") + "   •   " + g.C.edition;
+string label = Locale.T("Opțiuni") + "   •   " + g.Channel.edition;
 Option(label, delegate { Select(g); Client(); });
         }
     }
@@ -2296,7 +2296,7 @@ Option(label, delegate { Select(g); Client(); });
     /// </summary>
     void Overview()
     {
-        Channel c = selected.C;
+        Channel c = selected.Channel;
         Page(reg.brand + "   •   " + c.Label);
         Note(CopyFor(c).tagline ?? c.content.tagline, true);
         Note(c.StatusLabel);
@@ -2309,10 +2309,10 @@ Option(label, delegate { Select(g); Client(); });
     /// </summary>
     void Articles()
     {
-        Page(Locale.T("Noutăți") + "   •   " + selected.C.edition);
-foreach (Article a in NewsFor(selected.C))
+        Page(Locale.T("Noutăți") + "   •   " + selected.Channel.edition);
+foreach (Article a in NewsFor(selected.Channel))
 Option(a.type + "   ·   " + a.title, delegate { ArticlePage(a); });
-        if (NewsFor(selected.C).Length == 0) Note("Nu există anunțuri publicate.");
+        if (NewsFor(selected.Channel).Length == 0) Note("Nu există anunțuri publicate.");
     }
 
     /// <summary>
@@ -2321,14 +2321,14 @@ Option(a.type + "   ·   " + a.title, delegate { ArticlePage(a); });
     /// </summary>
     void ArticlePage(Article a)
     {
-        Page(Locale.T(a.type) + "   •   " + selected.C.edition);
+        Page(Locale.T(a.type) + "   •   " + selected.Channel.edition);
         Note(a.title, true);
 if (!string.IsNullOrEmpty(a.date)) Note(a.date);
 Note(a.body);
         if (!string.IsNullOrEmpty(a.url)) Option("Citește pe site", () => Web(a.url));
         // Contains compares references, so only articles taken from PatchesFor link back to the
         // patch list.
-        if (PatchesFor(selected.C).Contains(a)) Option("Patch Notes", PatchList);
+        if (PatchesFor(selected.Channel).Contains(a)) Option("Patch Notes", PatchList);
         else Option("Toate articolele", () => Go("Noutăți", Articles));
     }
 
@@ -2338,8 +2338,8 @@ Note(a.body);
     bool IsEvent(Article a) { return a.type.Equals("Eveniment", StringComparison.OrdinalIgnoreCase); }
     void Events()
     {
-        Page(Locale.T("Evenimente") + "   •   " + selected.C.edition);
-foreach (Article a in NewsFor(selected.C).Where(IsEvent))
+        Page(Locale.T("Evenimente") + "   •   " + selected.Channel.edition);
+foreach (Article a in NewsFor(selected.Channel).Where(IsEvent))
 Option(a.title, delegate { ArticlePage(a); });
         ShowLinks(new[] { "Evenimente" });
     }
@@ -2353,7 +2353,7 @@ Option(a.title, delegate { ArticlePage(a); });
         foreach (string name in names)
         {
             string url;
-if (selected.C.content.links.TryGetValue(name, out url)) Option(name, () => Web(url));
+if (selected.Channel.content.links.TryGetValue(name, out url)) Option(name, () => Web(url));
         }
     }
     /// <summary>
@@ -2362,8 +2362,8 @@ if (selected.C.content.links.TryGetValue(name, out url)) Option(name, () => Web(
     /// </summary>
     void Guides()
     {
-        Page(Locale.T("Ghiduri") + "   •   " + selected.C.edition);
-foreach (Article a in NewsFor(selected.C).Where(x => x.type == "Ghid"))
+        Page(Locale.T("Ghiduri") + "   •   " + selected.Channel.edition);
+foreach (Article a in NewsFor(selected.Channel).Where(x => x.type == "Ghid"))
 Option(a.title, delegate { ArticlePage(a); });
         ShowLinks(new[] { "Wiki", "Sisteme", "Evoluții", "Dropuri", "Misiuni" });
 // The early return keeps the Romanian-only section below from showing for other locales.
@@ -2379,15 +2379,15 @@ Note("Selectează ediția și apasă Instalează. Confirmă instalarea lângă H
     /// </summary>
     void Links()
     {
-        Page(Locale.T("Comunitate") + "   •   " + selected.C.edition);
-        ShowLinks(selected.C.content.links.Keys);
+        Page(Locale.T("Comunitate") + "   •   " + selected.Channel.edition);
+        ShowLinks(selected.Channel.content.links.Keys);
     }
     /// <summary>
     /// Prefers the "Discord" link, then "Comunitate". Without either, the community page opens.
     /// </summary>
     void Discord()
     {
-string link;Dictionary<string, string> links = selected == null ? null : selected.C.content.links;
+string link;Dictionary<string, string> links = selected == null ? null : selected.Channel.content.links;
 if (links != null && (links.TryGetValue("Discord", out link) || links.TryGetValue("Comunitate", out link))) Web(link); else Links();
     }
 
@@ -2397,13 +2397,13 @@ if (links != null && (links.TryGetValue("Discord", out link) || links.TryGetValu
     /// </summary>
     void Choose(Installation g)
     {
-using (Forms.FolderBrowserDialog folder = new Forms.FolderBrowserDialog { Description = "Alege directorul părinte. Hub-ul adaugă automat subdirectorul " + g.C.id + "." })
+using (Forms.FolderBrowserDialog folder = new Forms.FolderBrowserDialog { Description = "Alege directorul părinte. Hub-ul adaugă automat subdirectorul " + g.Channel.id + "." })
 if (folder.ShowDialog() == Forms.DialogResult.OK)
 {
 // PreviewLocation shows the final folder, with the channel subfolder appended, before anything
 // moves.
 string dest = g.PreviewLocation(folder.SelectedPath, games);
-if (Ask(g.C.Label, "Muți toată instalarea aici?\n" + dest, "Renunță", "Mută") == 1)
+if (Ask(g.Channel.Label, "Muți toată instalarea aici?\n" + dest, "Renunță", "Mută") == 1)
 g.Relocate(folder.SelectedPath, games);
 }
 }
@@ -2414,24 +2414,24 @@ g.Relocate(folder.SelectedPath, games);
     void Client()
     {
         Installation g = selected;
-Page(Locale.T("Opțiuni") + "   •   " + g.C.Label);
+Page(Locale.T("Opțiuni") + "   •   " + g.Channel.Label);
         Note(g.Root);
 Note(Locale.T("Instalat") + "   " + (g.Installed > 0 ? "v" + g.Installed : "—") + "     •     " + Locale.T("Disponibil") + "   " + (g.Available > 0 ? "v" + g.Available : "—") + "     •     " + Locale.T(g.Badge));
 Note(g.Detail);
 // Find game is offered only while nothing is installed and the channel is connected.
-if (g.Installed == 0 && g.C.Connected) Option("Găsește jocul…", delegate { Locate(g); }, !g.Busy);
+if (g.Installed == 0 && g.Channel.Connected) Option("Găsește jocul…", delegate { Locate(g); }, !g.Busy);
 Option("Configurează jocul", () => Start(g, "config"), !g.Busy && g.CanInstall && g.HasConfig);
-Option("Verifică fișierele și versiunea", () => Start(g, "verify"), !g.Busy && g.C.Connected);
+Option("Verifică fișierele și versiunea", () => Start(g, "verify"), !g.Busy && g.Channel.Connected);
 // Repair needs an existing installation or a state that already asks for repair, and no running
 // client.
-Option("Repară " + g.C.edition, () => Start(g, "sync"), !g.Busy && g.CanInstall && g.Active == 0 && (g.Installed > 0 || g.State == Phase.Repair));
+Option("Repară " + g.Channel.edition, () => Start(g, "sync"), !g.Busy && g.CanInstall && g.Active == 0 && (g.Installed > 0 || g.State == Phase.Repair));
 Option("Deschide folderul jocului", delegate { Process.Start(new ProcessStartInfo(g.Root) { UseShellExecute = true }); }, Directory.Exists(g.Root));
         if (g.Installed > 0) Option("Mută instalarea…", delegate { Choose(g); Client(); }, !g.Busy && g.CanInstall && g.Active == 0);
 // The installed client's language is read first, so the label shows the language actually in use.
 if (g.Language != null) { g.AdoptClientLanguage();
 Option(Locale.T("Limba jocului") + "   •   " + (Locale.Names.ContainsKey(g.Language) ? Locale.Names[g.Language] : g.Language), delegate { GameLanguagePage(g); }); }
 Option(Locale.T("Limba Hub-ului") + "   •   " + Locale.Names[Locale.Code], LanguagePage);
-        Option("Dezinstalează " + g.C.edition, delegate { if (Ask("Dezinstalează " + g.C.edition,
+        Option("Dezinstalează " + g.Channel.edition, delegate { if (Ask("Dezinstalează " + g.Channel.edition,
             "Se șterg fișierele jocului. Setările și datele tale personale rămân pe disc.\n" + g.Root, "Renunță", "Dezinstalează") == 1) Start(g, "remove"); }, !g.Busy && g.Installed > 0);
     }
 
@@ -2453,7 +2453,7 @@ if (quitting) return;
         if (op == "play" && g.Launched && closeOnPlay && !updater.Busy && !games.Any(x => x.Busy)) Exit();
         if (op == "sync" && g.State == Phase.Ready)
         {
-            Notify(g.C.Label + " • " + Locale.T("Client verificat și pregătit"));
+            Notify(g.Channel.Label + " • " + Locale.T("Client verificat și pregătit"));
             // Mode 1 launches right after a sync only when the game can run and no client is open.
             // This is a nested Start.
             if (afterDownload == 1 && g.CanInstall && g.CanPlay && g.Active == 0) Start(g, "play");

@@ -718,7 +718,7 @@ internal class Installation
 		State=Phase.Queued;Detail="În așteptare";
 		// Hub work gets priority 100 and games 50 in the shared scheduler; the lease is held for
 		// the whole sync.
-		using(var lease=Scheduler.Default.Begin(Home,Channel.id=="hub"?100:50,token))
+		using(var lease=Scheduler.Default.Begin(Home,Channel.id=="hub"?Scheduler.Hub:Scheduler.User,token))
 		{
 		State=Phase.Checking;Detail="Verificare manifest";
 		Stopwatch clock=Stopwatch.StartNew();long last=0;
@@ -736,7 +736,7 @@ internal class Installation
 		// once; for the hub (no content feed) it must be newer than the running hub.
 		Patch.Download fetch=(item,dest,max,ct,p)=>
 		{
-			var slot=Scheduler.Default.Transfer(item=="release-v2.bin"?100:50,ct);
+			var slot=Scheduler.Default.Transfer(item==FilePolicy.Manifest?Scheduler.Hub:Scheduler.User,ct);
 			try
 			{
 				Transfer.Run(attempt,item,dest,max,ct,p,policy,(ms,why)=>
@@ -746,12 +746,12 @@ internal class Installation
 					// small HTTP request can starve Hub/Game and manifest metadata.
 					slot.Dispose();
 					ct.WaitHandle.WaitOne(ms);ct.ThrowIfCancellationRequested();gate.Wait(ct);
-					slot=Scheduler.Default.Transfer(50,ct);
+					slot=Scheduler.Default.Transfer(Scheduler.User,ct);
 					clock.Restart();last=Done;
-				},Channel.local==null,item=="release-v2.bin");
+				},Channel.local==null,item==FilePolicy.Manifest);
 			}
 			finally{slot.Dispose();}
-			if(item=="release-v2.bin")
+			if(item==FilePolicy.Manifest)
 			{
 				var check=Channel.Check(((MemoryStream)dest).ToArray());
 				if(Channel.content==null)Patch.Require(check.version>HubVersion,"Hub-ul este la zi.");

@@ -431,7 +431,7 @@ public static class Patch {
 			// stop early on contradictory or unreadable state.
 			History history = LoadHistory(state, key);
 			try {
-				get("release-v2.bin", remote, ManifestLimit, cancel, null);
+				get(FilePolicy.Manifest, remote, ManifestLimit, cancel, null);
 			} catch (Exception ex) {
 				// Falls back only when offline replay is allowed, the caller did not cancel, and
 				// Unavailable classifies the error as unreachability. An interrupted install's

@@ -120,7 +120,7 @@ internal class Program
     /// </summary>
     internal static void Restart(Installation updater)
     {
-        string self = Patch.Target(updater.Root, "SolroMex.exe");
+        string self = Patch.Target(updater.Root, Boot.PayloadName);
         updater.Channel.Select();
         Release manifest = Patch.Ready(updater.Meta, updater.Channel.key);
         Entry next = manifest.files.Single();

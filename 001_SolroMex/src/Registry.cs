@@ -100,7 +100,7 @@ class Channel {
     internal byte[] Manifest(System.Threading.CancellationToken token) {
         using(MemoryStream ms = new MemoryStream()) {
             // The release list is capped at 8 MiB.
-            Get("release-v2.bin", ms, 8*1024*1024, token, null);
+            Get(FilePolicy.Manifest, ms, Patch.ManifestLimit, token, null);
             return ms.ToArray();
         }
     }
@@ -221,7 +221,7 @@ class Registry {
             // channel instead must name its fixed executable and allow exactly one file.
             if(c.id != "hub") {
                 c.content.Validate(); Patch.Require(c.level > 0 && (c.theme == "classic" || c.theme == "modern"), "Temă invalidă.");
-            } else Patch.Require(c.game == "SolroMex.exe" && c.allowed.Length == 1, "Pachet Hub invalid.");
+            } else Patch.Require(c.game == Boot.PayloadName && c.allowed.Length == 1, "Pachet Hub invalid.");
         }
         // Clears the selection so no channel's list stays active after loading.
         FilePolicy.Select(null);

@@ -467,7 +467,7 @@ return HubLog.Export("hub v" + reg.version + " / " + Environment.OSVersion + " /
             foreach (Installation g in checks)
             {
                 try { g.Active = await Task.Run(() => g.CountGames()); }
-                catch (System.Exception) { g.Active = -1; }
+                catch (System.Exception) { g.Active = Installation.Unknown; }
             }
         }
         finally { scanning = false; }

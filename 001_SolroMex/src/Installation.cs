@@ -223,9 +223,8 @@ internal class Installation
 	}
 	internal void CheckProcess()
 	{
-		string root = Root;
 		string[] executables = new[]{Channel.game,Channel.config}.Where(x=>!string.IsNullOrEmpty(x)).ToArray();
-		Patch.CheckRunning(root, executables);
+		Patch.CheckRunning(Root, executables);
 	}
 	/// <summary>
 	/// Example: 1536 gives "1.5 KB", 1048576 gives "1.0 MB", 1073741824 gives "1.00 GB".
@@ -461,7 +460,7 @@ internal class Installation
 	/// False while the feed is coming_soon or in development, distribution is paused, or the hub is
 	/// older than the feed's minimum version.
 	/// </summary>
-	internal bool DistributionEnabled { get { return Channel.Connected && Channel.content != null && Channel.content.enabled && Channel.content.minimumHub<=HubVersion && new[]{"coming_soon","development"}.Contains(Channel.content.status)==false && !Channel.content.DistributionPaused; } }
+	internal bool DistributionEnabled { get { return Channel.Connected && Channel.content != null && Channel.content.enabled && Channel.content.minimumHub<=HubVersion && !new[]{"coming_soon","development"}.Contains(Channel.content.status) && !Channel.content.DistributionPaused; } }
 	internal bool CanInstall { get { return DistributionEnabled; } }
 	internal bool CanPlay
 	{

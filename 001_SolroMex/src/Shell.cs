@@ -454,7 +454,7 @@ return HubLog.Export("hub v" + reg.version + " / " + Environment.OSVersion + " /
 
     /// <summary>
     /// Runs every 3 s from the constructor's timer. It counts the running clients of each game on a
-    /// pool thread, one game after another. A failure stores -1, which Refresh reports as "cannot
+    /// pool thread, one game after another. A failure stores Unknown, which Refresh reports as "cannot
     /// verify whether the game is running".
     /// </summary>
     async void Scan()
@@ -463,8 +463,7 @@ return HubLog.Export("hub v" + reg.version + " / " + Environment.OSVersion + " /
         scanning = true;
         try
         {
-            Installation[] checks = games;
-            foreach (Installation g in checks)
+            foreach (Installation g in games)
             {
                 try { g.Active = await Task.Run(() => g.CountGames()); }
                 catch (System.Exception) { g.Active = Installation.Unknown; }

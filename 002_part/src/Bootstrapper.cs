@@ -83,21 +83,21 @@ internal static class Bootstrapper
             // localized sentence, never a raw exception message.
             log.Write("ERROR", "bootstrap: " + e.Message);
             boot.Host.Report("start-failed", "");
-            // All three failure paths show the same start-failed dialog and return exit code 2.
-            return 2;
+            // All three failure paths show the same start-failed dialog and return AllFailed.
+            return (int)ExitCode.AllFailed;
         }
         catch (IOException e)
         {
             // Only the HRESULT and exception type are logged, not the exception message.
             log.Write("ERROR", "bootstrap io 0x" + e.HResult.ToString("X8") + " " + e.GetType().Name);
             boot.Host.Report("start-failed", "");
-            return 2;
+            return (int)ExitCode.AllFailed;
         }
         catch (UnauthorizedAccessException e)
         {
             log.Write("ERROR", "bootstrap access " + e.GetType().Name);
             boot.Host.Report("start-failed", "");
-            return 2;
+            return (int)ExitCode.AllFailed;
         }
     }
 

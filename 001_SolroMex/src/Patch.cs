@@ -159,7 +159,7 @@ public static class Patch {
 				foreach (string path in ordered) {
 					if (create && !Directory.Exists(path)) Directory.CreateDirectory(path);
 					// Without kernel32 (Mono off Windows) the same directory-only check reads the attributes.
-					if (Environment.OSVersion.Platform != PlatformID.Win32NT) { Require((File.GetAttributes(path) & (FileAttributes)0x410) == FileAttributes.Directory, "Director nesigur sau schimbat: " + path); continue; }
+					if (Environment.OSVersion.Platform != PlatformID.Win32NT) { Require((File.GetAttributes(path) & (FileAttributes.Directory | FileAttributes.ReparsePoint)) == FileAttributes.Directory, "Director nesigur sau schimbat: " + path); continue; }
 					// OPEN_REPARSE_POINT opens a link itself instead of following it, so the
 					// attribute check below sees what actually sits at the path.
 					SafeFileHandle handle = CreateFile(path, 0x80 /* READ_ATTRIBUTES */, 3, IntPtr.Zero,
